@@ -1,0 +1,8 @@
+namespace SmartLabelManager
+{
+    public enum ContentItemType
+    {
+        Text,
+        Image
+    }
+}

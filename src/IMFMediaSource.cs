@@ -1,0 +1,31 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+
+namespace SmartLabelManager
+{
+    [ComImport]
+    [Guid("70AE66F2-C809-4E4F-8915-BDCB406B7993")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IMFMediaSource
+    {
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int GetEvent(IntPtr dwFlags, out IntPtr ppEvent);
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int BeginGetEvent(IntPtr pCallback, IntPtr pState);
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int EndGetEvent(IntPtr pResult, out IntPtr ppEvent);
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int QueueEvent(int met, ref Guid guidExtendedType, int hrStatus, IntPtr pvValue);
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int CreatePresentationDescriptor(IntPtr ppPresentationDescriptor);
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int GetCharacteristics(out int pdwCharacteristics);
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int Pause();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int Stop();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int Shutdown();
+    }
+}
