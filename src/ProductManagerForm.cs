@@ -682,11 +682,11 @@ namespace SmartLabelManager
                     int idx = _checkedOrder.IndexOf(key);
                     if (idx >= 0 && item.Checked)
                     {
-                        item.SubItems[14].Text = (idx + 1).ToString();
+                        item.SubItems[12].Text = (idx + 1).ToString();
                     }
                     else
                     {
-                        item.SubItems[14].Text = "";
+                        item.SubItems[12].Text = "";
                     }
                 }
             }
@@ -729,7 +729,7 @@ namespace SmartLabelManager
 
         private static string EscapeQ(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("|", "\\p").Replace("\n", "\\n"); }
 
-        private static string[] ParseQ(string line)
+        internal static string[] ParseQ(string line)
         {
             List<string> list = new List<string>();
             StringBuilder cur = new StringBuilder();
