@@ -86,7 +86,8 @@ namespace SmartLabelManager
         private RectangleF ElementRect(LabelElement el)
         {
             float w = el.Type == LabelElementType.Line && el.Width <= 0 ? _template.WidthMM - el.X : el.Width;
-            return ToScreen(el.X, el.Y, w, Math.Max(el.Height, 1f / _scale));
+            // 与打印一致：元素坐标从页边距起算
+            return ToScreen(_template.LeftMargin + el.X, _template.TopMargin + el.Y, w, Math.Max(el.Height, 1f / _scale));
         }
 
         private RectangleF HandleRect(LabelElement el)

@@ -1,18 +1,123 @@
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace SmartLabelManager.Tests
 {
     public class ProductTests
     {
+        /// <summary>三个产品，其中两个编码相同、包装版本不同</summary>
+        public static ProductManager ThreeProducts()
+        {
+            var mgr = new ProductManager(LicenseHelper.AppDataDir);
+            mgr.Products.Add(new ProductInfo { Code = "A001", Name = "轴承", Customer = "客户甲", Batch = "B1", Spec = "Φ60", TemplateName = "大标签",
+                QualityRequirement = "T:无划痕\nT:尺寸公差±0.1", PackageRequirement = "T:每箱50个" });
+            mgr.Products.Add(new ProductInfo { Code = "A001", Name = "轴承", Customer = "客户乙", Batch = "B2", Price = "12.5", TareWeight = "0.3", UnitWeight = "0.25" });
+            mgr.Products.Add(new ProductInfo { Code = "B002", Name = "垫片", Customer = "", Batch = "C9" });
+            mgr.Save();
+            return mgr;
+        }
+
+        static ListView List(ProductManagerForm f) { return Priv.Get<ListView>(f, "lstProducts"); }
+
         [Fact]
         public void LoadWithoutFileGivesEmptyList()
         {
-            using (var tmp = new TempAppData())
+            using (new TempAppData())
             {
                 var mgr = new ProductManager(LicenseHelper.AppDataDir);
                 mgr.Load();
                 Assert.Empty(mgr.Products);
+            }
+        }
+
+        [Fact]
+        public void DeleteRemovesOnlyThatCustomersProductAndSaves()
+        {
+            using (new TempAppData())
+            {
+                ThreeProducts().Delete("A001", "客户甲");
+                var mgr = new ProductManager(LicenseHelper.AppDataDir);
+                mgr.Load();
+                Assert.Equal(new[] { "客户乙", "" }, mgr.Products.Select(p => p.Customer));
+                Assert.Equal("客户乙", mgr.FindByCode("A001").Customer);
+            }
+        }
+
+        [Fact]
+        public void PhotoFolderIsNamedByCodeAndCustomerAndSafe()
+        {
+            var mgr = new ProductManager("/data");
+            Assert.Equal("B002_default", mgr.GetProductImageDirName("B002", "default"));
+            Assert.NotEqual(mgr.GetProductImageDirName("A001", "客户甲"), mgr.GetProductImageDirName("A001", "客户乙"));
+            Assert.DoesNotContain("/", mgr.GetProductImageDirName("A/1", "x/y"));
+            Assert.Equal(Path.Combine("/data", "images", "B002_default"), mgr.GetProductImageDir("B002", "default"));
+        }
+
+        [Fact]
+        public void FormListsSearchesAndShowsDetails()
+        {
+            using (new TempAppData())
+            using (var f = new ProductManagerForm(ThreeProducts(), null))
+            {
+                f.Show();
+                Assert.Equal(3, List(f).Items.Count);
+                Priv.Get<TextBox>(f, "txtSearch").Text = "客户乙";
+                Assert.Single(List(f).Items.Cast<ListViewItem>());
+                Priv.Get<TextBox>(f, "txtSearch").Text = "大标签";
+                Assert.Equal("客户甲", List(f).Items[0].SubItems[5].Text);
+                List(f).Items[0].Selected = true;
+                string info = Priv.Get<RichTextBox>(f, "rtbInfo").Text;
+                Assert.Contains("【质量要求】", info);
+                Assert.Contains("  尺寸公差±0.1", info);
+                Assert.Contains("  每箱50个", info);
+            }
+        }
+
+        [Fact]
+        public void FormShowsTheSelectedProductsPhotosInOrder()
+        {
+            using (new TempAppData())
+            {
+                var mgr = ThreeProducts();
+                string dir = mgr.GetProductImageDir("B002", "default");
+                Directory.CreateDirectory(dir);
+                foreach (var name in new[] { "01.jpg", "00.jpg" })
+                    using (var bmp = new Bitmap(8, 8)) bmp.Save(Path.Combine(dir, name), ImageFormat.Jpeg);
+                using (var f = new ProductManagerForm(mgr, null))
+                {
+                    f.Show();
+                    List(f).Items[2].Selected = true;
+                    Assert.Equal(new[] { "00.jpg", "01.jpg" }, Priv.Get<string[]>(f, "_slideFiles").Select(Path.GetFileName));
+                    Priv.Call(f, "ShowSlide", 1);
+                    Assert.Equal("2/2", Priv.Get<Label>(f, "lblSlideCounter").Text);
+                    Priv.Call(f, "ShowSlide", 2);
+                    Assert.Equal("1/2", Priv.Get<Label>(f, "lblSlideCounter").Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void QuickProductsAreKeptInTickOrderAndTickedAgain()
+        {
+            using (new TempAppData())
+            {
+                var mgr = ThreeProducts();
+                using (var f = new ProductManagerForm(mgr, null))
+                {
+                    List(f).Items[2].Checked = true;
+                    List(f).Items[1].Checked = true;
+                    Assert.Equal("1", List(f).Items[2].SubItems[12].Text);
+                    Assert.Equal("2", List(f).Items[1].SubItems[12].Text);
+                }
+                var lines = File.ReadAllLines(Path.Combine(mgr.DataDir, "quick_products.txt"));
+                Assert.Equal(new[] { "B002", "A001" }, lines.Select(l => ProductManagerForm.ParseQ(l)[0]));
+                Assert.Equal("客户乙", ProductManagerForm.ParseQ(lines[1])[1]);
+                using (var f = new ProductManagerForm(mgr, null))
+                    Assert.Equal(new[] { false, true, true }, List(f).Items.Cast<ListViewItem>().Select(i => i.Checked));
             }
         }
     }
