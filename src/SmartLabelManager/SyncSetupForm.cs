@@ -282,7 +282,7 @@ namespace SmartLabelManager
                 _productMgr.Load();
                 foreach (var p in toDownload)
                 {
-                    var local = _productMgr.FindByCode(p.Code);
+                    var local = _productMgr.Products.Find(x => x.Code == p.Code && x.Customer == p.Customer);
                     if (local != null)
                     {
                         var imgResult = await _syncMgr.DownloadProductImagesAsync(local, _productMgr);

@@ -34,7 +34,6 @@ Data, kept in the --data folder so it survives a restart:
         Deleting a product leaves its photos.
 """
 import argparse
-import hmac
 import json
 import math
 import os
@@ -47,7 +46,6 @@ FIELDS = ["code", "name", "spec", "price", "batch", "customer", "team", "op",
           "process", "unitWeight", "qualityRequirement", "packageRequirement",
           "boxSpec", "qtyPerCase", "separatorQty", "layers", "templateName",
           "warehouse", "location", "remark", "tareWeight"]
-MAX_BODY = 64 * 1024 * 1024
 
 
 def cust_key(customer):
@@ -70,11 +68,8 @@ class Store:
             return json.load(f)
 
     def _save(self, name, value):
-        path = os.path.join(self.folder, name)
-        tmp = path + ".tmp"
-        with open(tmp, "w", encoding="utf-8") as f:
+        with open(os.path.join(self.folder, name), "w", encoding="utf-8") as f:
             json.dump(value, f, ensure_ascii=False, indent=1)
-        os.replace(tmp, path)
 
     def page(self, limit, page):
         with self.lock:
@@ -140,8 +135,6 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", ctype)
         self.send_header("Content-Length", str(len(data)))
-        if status == 401:
-            self.send_header("WWW-Authenticate", "Bearer")
         self.end_headers()
         self.wfile.write(data)
 
@@ -156,14 +149,8 @@ class Handler(BaseHTTPRequestHandler):
 
     def dispatch(self):
         # the body is read first, so that a refused request leaves the kept-alive connection clean
-        length = self.headers.get("Content-Length", "0")
-        if "Transfer-Encoding" in self.headers or not length.isdigit() or int(length) > MAX_BODY:
-            self.close_connection = True
-            return self.send_json(411, {"error": "a body needs a Content-Length of at most %d" % MAX_BODY})
-        body = self.rfile.read(int(length))
-        auth = self.headers.get("Authorization", "")
-        expected = "Bearer " + self.server.token
-        if not hmac.compare_digest(auth.encode("utf-8"), expected.encode("utf-8")):
+        body = self.rfile.read(int(self.headers.get("Content-Length", "0")))
+        if self.headers.get("Authorization", "") != "Bearer " + self.server.token:
             return self.send_json(401, {"error": "missing or wrong token"})
         url = urlsplit(self.path)
         parts = [unquote(s) for s in url.path.split("/")[1:]]
@@ -182,13 +169,11 @@ class Handler(BaseHTTPRequestHandler):
             page = max(int(query.get("page", "1")), 1)
             return self.send_json(200, store.page(limit, page))
         if parts == ["api", "products", "import"] and m == "POST":
-            products = [clean_product(p, i) for i, p in enumerate(body["products"])]
+            products = [{f: "" if p.get(f) is None else str(p.get(f)) for f in FIELDS} for p in body["products"]]
             total = store.import_products(products)
             return self.send_json(200, {"imported": len(products), "total": total})
         if parts == ["api", "history"] and m == "POST":
             records = body["records"]
-            if not isinstance(records, list) or not all(isinstance(r, dict) for r in records):
-                raise ValueError("records must be a list of objects")
             total = store.add_history(records)
             return self.send_json(200, {"added": len(records), "total": total})
         if parts == ["api", "history"] and m == "GET":
@@ -200,8 +185,6 @@ class Handler(BaseHTTPRequestHandler):
                     return self.send_json(404, {"error": "no such product"})
                 return self.send_json(200, {"deleted": 1})
             if len(parts) >= 5 and parts[4] == "images" and m == "GET":
-                if not safe_name(code) or not safe_name(cust_key(customer)):
-                    return self.send_json(404, {"error": "no such product"})
                 folder, names = store.photos(code, customer)
                 if len(parts) == 5:
                     return self.send_json(200, {"images": names})
@@ -219,19 +202,6 @@ class Server(ThreadingHTTPServer):
     def handle_error(self, request, client_address):
         if not isinstance(sys.exc_info()[1], ConnectionError):   # a client that went away is no error
             super().handle_error(request, client_address)
-
-
-def clean_product(p, i):
-    if not isinstance(p, dict):
-        raise ValueError("products[%d] is not an object" % i)
-    out = {f: "" if p.get(f) is None else str(p.get(f)) for f in FIELDS}
-    if not out["code"]:
-        raise ValueError("products[%d] has no code" % i)
-    return out
-
-
-def safe_name(s):
-    return s not in ("", ".", "..") and "/" not in s and "\\" not in s and "\0" not in s
 
 
 def main():
