@@ -35,6 +35,7 @@ namespace SmartLabelManager
         private DirectShowCamera _cam;
         private FlowLayoutPanel _panel;
         private bool _loading;
+        private int _videoCount; // _infos 里前 _videoCount 行是图像参数 (ProcAmp)，其后是相机控制
 
         private List<TrackBar> _bars = new List<TrackBar>();
         private List<CheckBox> _autos = new List<CheckBox>();
@@ -110,6 +111,7 @@ namespace SmartLabelManager
             {
                 AddParamRow(p);
             }
+            _videoCount = _infos.Count;
 
             var lblCc = new Label { Text = "相机控制", Font = new Font("Microsoft YaHei UI", 10, FontStyle.Bold), ForeColor = Color.FromArgb(37, 99, 235), Width = 280, Height = 24 };
             _panel.Controls.Add(lblCc);
@@ -187,7 +189,7 @@ namespace SmartLabelManager
             info.Value = bar.Value;
             _valLabels[idx].Text = bar.Value.ToString();
 
-            if (info.Prop <= 9)
+            if (idx < _videoCount)
                 _cam.SetVideoParam(info.Prop, bar.Value, false);
             else
                 _cam.SetCameraControlParam(info.Prop, bar.Value, false);
@@ -202,7 +204,7 @@ namespace SmartLabelManager
             info.Auto = chk.Checked;
             _bars[idx].Enabled = !chk.Checked;
 
-            if (info.Prop <= 9)
+            if (idx < _videoCount)
                 _cam.SetVideoParam(info.Prop, info.Value, chk.Checked);
             else
                 _cam.SetCameraControlParam(info.Prop, info.Value, chk.Checked);
