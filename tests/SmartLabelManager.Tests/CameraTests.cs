@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SmartLabelManager.Tests
+{
+    // 摄像头经 stubs/ole32 (libole32.so, COM + DirectShow + 两个摄像头的替身) 运行
+    public class CameraTests
+    {
+        // Mono 6.8: Marshal.GetComInterfaceForObject 在调用线程上留下一个对象句柄; 测试失败时卸载
+        // 测试 AppDomain 会因此中止整个测试进程. 打开摄像头的测试在自己的短命线程里跑, 句柄随线程释放.
+        static void OnOwnThread(Action body)
+        {
+            ExceptionDispatchInfo err = null;
+            var t = new Thread(() => { try { body(); } catch (Exception e) { err = ExceptionDispatchInfo.Capture(e); } });
+            t.Start();
+            t.Join();
+            if (err != null) err.Throw();
+        }
+
+        [Fact]
+        public void EnumerateCamerasFindsTwoNamedCameras()
+        {
+            var cams = DirectShowCamera.EnumerateCameras();
+            Assert.Equal(2, cams.Count);
+            Assert.All(cams, c => Assert.NotEqual("未知摄像头", c.Name));
+            Assert.NotEqual(cams[0].Name, cams[1].Name);
+        }
+
+        [Fact]
+        public void StartedCameraDeliversColourBars()
+        {
+            OnOwnThread(() =>
+            {
+                using (var cam = new DirectShowCamera())
+                {
+                    Assert.True(cam.Open(0, 640, 480), DirectShowCamera.LastError);
+                    cam.Start();
+                    Bitmap bmp = null;
+                    for (int i = 0; i < 40 && bmp == null; i++) { Thread.Sleep(50); bmp = cam.CaptureFrame(); }
+                    Assert.NotNull(bmp);
+                    Assert.Equal(new Size(640, 480), bmp.Size);
+                    // 8 条 80 px 宽的彩条: 第 1 条白, 第 7 条蓝, 第 8 条黑
+                    AssertNear(Color.White, bmp.GetPixel(40, 100));
+                    AssertNear(Color.Blue, bmp.GetPixel(520, 100));
+                    AssertNear(Color.Black, bmp.GetPixel(600, 100));
+                }
+            });
+        }
+
+        [Fact]
+        public void ParamsFormSetsImageAndCameraControlValues()
+        {
+            OnOwnThread(() =>
+            {
+                using (var cam = new DirectShowCamera())
+                {
+                    Assert.True(cam.Open(1, 640, 480), DirectShowCamera.LastError);
+                    using (var dlg = new CameraParamsForm(cam))
+                    {
+                        var infos = Priv.Get<List<DirectShowCamera.CamParamInfo>>(dlg, "_infos");
+                        var bars = Priv.Get<List<TrackBar>>(dlg, "_bars");
+                        var autos = Priv.Get<List<CheckBox>>(dlg, "_autos");
+                        int bright = infos.FindIndex(p => p.Name == "亮度"), exposure = infos.FindIndex(p => p.Name == "曝光");
+
+                        bars[bright].Value = 20;
+                        autos[exposure].Checked = false;
+                        bars[exposure].Value = -3;
+                        Priv.Pump();
+
+                        var vp = cam.GetVideoParams().Find(p => p.Prop == DirectShowCamera.VPA_BRIGHTNESS);
+                        var cc = cam.GetCameraControlParams().Find(p => p.Prop == DirectShowCamera.CC_EXPOSURE);
+                        Assert.Equal(20, vp.Value);
+                        Assert.Equal(-3, cc.Value);
+                        Assert.False(cc.Auto);
+                    }
+                }
+            });
+        }
+
+        [Fact]
+        public void CapturePhotoWritesJpegNamedByProduct()
+        {
+            using (var tmp = new TempAppData())
+            {
+                string dir = Path.Combine(tmp.Root, "photos");
+                OnOwnThread(() =>
+                {
+                    string path = AiTestForm.CapturePhoto(dir, "P001", "B2024", "0007");
+                    Assert.True(path != null, AiTestForm.LastCaptureError);
+                    Assert.Equal(Path.Combine(dir, "P001_B2024_0007.jpg"), path);
+                    using (var img = Image.FromFile(path)) Assert.Equal(640, img.Width);
+                });
+            }
+        }
+
+        [Fact]
+        public void OpenMissingCameraFailsWithLastError()
+        {
+            DirectShowCamera.LastError = "";
+            using (var cam = new DirectShowCamera())
+                Assert.False(cam.Open(5, 640, 480));
+            Assert.NotEqual("", DirectShowCamera.LastError);
+        }
+
+        static void AssertNear(Color want, Color got)
+        {
+            Assert.True(Math.Abs(want.R - got.R) < 8 && Math.Abs(want.G - got.G) < 8 && Math.Abs(want.B - got.B) < 8,
+                "want " + want + ", got " + got);
+        }
+    }
+}
