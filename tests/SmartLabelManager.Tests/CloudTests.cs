@@ -38,22 +38,14 @@ namespace SmartLabelManager.Tests
         CloudSyncManager Mgr(string token = "demo") => new CloudSyncManager(S.Url, token);
         static ProductInfo P(string code, string cust, string name) => new ProductInfo { Code = code, Customer = cust, Name = name };
         static ProductManager Local() { var m = new ProductManager(LicenseHelper.AppDataDir); m.Load(); return m; }
-        List<ProductInfo> Cloud(string prefix) => Wait(Mgr().PullProductsAsync()).Data.Where(p => p.Code.StartsWith(prefix)).ToList();
-        void Push(params ProductInfo[] ps) => Assert.True(Wait(Mgr().PushProductsAsync(ps.ToList())).Success);
+        List<ProductInfo> Cloud(string prefix) => Priv.Await(() => Mgr().PullProductsAsync()).Data.Where(p => p.Code.StartsWith(prefix)).ToList();
+        void Push(params ProductInfo[] ps) => Assert.True(Priv.Await(() => Mgr().PushProductsAsync(ps.ToList())).Success);
         static SyncSetupForm Form(CloudSyncManager m, string url, string token)
         {
             var f = new SyncSetupForm(m, Local());
             Priv.Get<TextBox>(f, "txtApiUrl").Text = url;
             Priv.Get<TextBox>(f, "txtApiToken").Text = token;
             return f;
-        }
-
-        // awaits while pumping WinForms messages, at most 30 s
-        static T Wait<T>(Task<T> t) { Wait((Task)t); return t.Result; }
-        static void Wait(Task t)
-        {
-            for (var end = DateTime.Now.AddSeconds(30); !t.IsCompleted && DateTime.Now < end; Thread.Sleep(5)) Application.DoEvents();
-            t.GetAwaiter().GetResult();
         }
 
         [Fact]
@@ -63,7 +55,7 @@ namespace SmartLabelManager.Tests
                 foreach (var c in new[] { "✅demo", "❌wrong", "⚠" })
                     using (var f = Form(new CloudSyncManager(), c == "⚠" ? "" : S.Url, c.Substring(1)))
                     {
-                        Wait((Task)Priv.Call(f, "TestConnectionAsync"));
+                        Priv.Await(() => (Task)Priv.Call(f, "TestConnectionAsync"));
                         Assert.StartsWith(c.Substring(0, 1), Priv.Get<Label>(f, "lblStatus").Text);
                     }
         }
@@ -76,7 +68,7 @@ namespace SmartLabelManager.Tests
             using (new TempAppData())
             using (var f = Form(Mgr(), S.Url, "demo"))
             {
-                Wait((Task)Priv.Call(f, "BrowseCloudAsync"));
+                Priv.Await(() => (Task)Priv.Call(f, "BrowseCloudAsync"));
                 var listed = Priv.Get<CheckedListBox>(f, "chkCloudList").Items.Cast<CloudProductBrief>().Select(b => b.Code);
                 Assert.Equal(codes, listed.Where(c => c.StartsWith("PG")).OrderBy(c => c));
             }
@@ -96,7 +88,7 @@ namespace SmartLabelManager.Tests
             {
                 var pm = Local();
                 Assert.Equal(3, Mgr().MergeToLocal(pm, Cloud("DL")));
-                Assert.Equal("已下载 4 张图片", Wait(Mgr().DownloadBatchImagesAsync(pm.Products, pm)).Message);
+                Assert.Equal("已下载 4 张图片", Priv.Await(() => Mgr().DownloadBatchImagesAsync(pm.Products, pm)).Message);
                 pm = Local();
                 Assert.Equal("甲乙丙", string.Concat(pm.Products.Select(p => p.Name)));
                 Assert.Equal(2, pm.GetProductImages("DL1", "A").Length);
@@ -110,7 +102,7 @@ namespace SmartLabelManager.Tests
         {
             Push(P("PU1", "", "旧"), P("PU1", "X", "另"));
             var a = P("PU1", "", "新"); a.Operator = "张三"; a.Spec = "1kg";
-            Assert.True(Wait(Mgr().PushProductAsync(a)).Success);
+            Assert.True(Priv.Await(() => Mgr().PushProductAsync(a)).Success);
             Assert.Equal("另|新张三1kg", string.Join("|", Cloud("PU1").OrderByDescending(p => p.Customer).Select(p => p.Name + p.Operator + p.Spec)));
         }
 
@@ -123,7 +115,7 @@ namespace SmartLabelManager.Tests
             {
                 var pm = Local();
                 pm.Products.Add(P("PA1", "A", "本地A")); pm.Products.Add(P("LOC", "", "本地")); pm.Save();
-                Mgr().MergeToLocal(pm, Wait(Mgr().PullProductsAsync()).Data);
+                Mgr().MergeToLocal(pm, Priv.Await(() => Mgr().PullProductsAsync()).Data);
                 var names = Local().Products.Where(p => p.Code == "PA1" || p.Code == "LOC").Select(p => p.Name + p.Operator);
                 Assert.Equal(new[] { "云A李四", "本地", "云B" }, names);
             }
@@ -174,9 +166,9 @@ namespace SmartLabelManager.Tests
                 File.WriteAllText(Path.Combine(LicenseHelper.AppDataDir, "weigh_history.txt"),
                     "2031-07-01 08:00:00 | 打印标签:称重品 | 12.50 kg | 批号:B1 | 流水:0001\n2031-07-02 09:00:00 | 打印标签:X | 1 kg\n");
                 using (var main = new MainForm())
-                    Wait((Task)Priv.Call(main, "SyncHistoryAsync"));
+                    Priv.Await(() => (Task)Priv.Call(main, "SyncHistoryAsync"));
             }
-            Func<string, List<object>> records = d => (List<object>)JsonHelper.DeserializeDict(Wait(Mgr().FetchHistoryAsync(d)).Message)["records"];
+            Func<string, List<object>> records = d => (List<object>)JsonHelper.DeserializeDict(Priv.Await(() => Mgr().FetchHistoryAsync(d)).Message)["records"];
             var r = (Dictionary<string, object>)records("2031-07-01").Single();
             Assert.Equal("称重品 12.50 B1", r["productName"] + " " + r["weight"] + " " + r["batch"]);
             Assert.Equal(2, records(null).Count);
@@ -192,11 +184,11 @@ namespace SmartLabelManager.Tests
         [Fact]
         public void UnconfiguredAndWrongTokenAreRefused()
         {
-            Assert.Equal("未配置 API 地址或 Token", Wait(new CloudSyncManager().PushProductAsync(P("U", "", "u"))).Error);
-            Assert.False(Wait(new CloudSyncManager().PullProductsAsync()).Success);
+            Assert.Equal("未配置 API 地址或 Token", Priv.Await(() => new CloudSyncManager().PushProductAsync(P("U", "", "u"))).Error);
+            Assert.False(Priv.Await(() => new CloudSyncManager().PullProductsAsync()).Success);
             var bad = Mgr("wrong");
-            Assert.StartsWith("fail|", Wait(bad.TestConnectionAsync()));
-            Assert.Contains("401", Wait(bad.PushProductAsync(P("BAD1", "", "x"))).Error);
+            Assert.StartsWith("fail|", Priv.Await(() => bad.TestConnectionAsync()));
+            Assert.Contains("401", Priv.Await(() => bad.PushProductAsync(P("BAD1", "", "x"))).Error);
             Assert.Empty(Cloud("BAD1"));
             var e = Assert.Throws<WebException>(() => WebRequest.Create(S.Url + "/api/history").GetResponse());
             Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)e.Response).StatusCode);

@@ -11,9 +11,10 @@ namespace SmartLabelManager.Tests
         static string History { get { return Path.Combine(LicenseHelper.AppDataDir, "weigh_history.txt"); } }
 
         /// <summary>主窗口 + 三个产品，快捷产品依次为 A001/客户乙、B002</summary>
-        static MainForm Shown()
+        static MainForm Shown(params string[] config)
         {
             ProductTests.ThreeProducts();
+            File.WriteAllLines(Path.Combine(LicenseHelper.AppDataDir, "config.ini"), config);
             File.WriteAllLines(Path.Combine(LicenseHelper.AppDataDir, "quick_products.txt"), new[] { "A001|客户乙", "B002|" });
             var f = new MainForm();
             f.Show();
@@ -71,6 +72,24 @@ namespace SmartLabelManager.Tests
                 var record = WeighHistoryRecord.Parse(File.ReadAllLines(History).Last());
                 Assert.Equal(new[] { "轴承", "2.60", "B2", "0002" }, new[] { record.ProductName, record.Weight, record.Batch, record.SerialNo });
                 Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), record.Timestamp);
+            }
+        }
+
+        [Fact]
+        public void PrintTakesThePhotoWhenTheCameraCapturesOnPrint()
+        {
+            using (var tmp = new TempAppData())
+            {
+                string dir = Path.Combine(tmp.Root, "photos");
+                using (var f = Shown("camera_enabled=1", "camera_photo_mode=1", "camera_save_path=" + dir))
+                {
+                    Quick(f, 1).PerformClick();
+                    Priv.Get<TextBox>(f, "txtWeight").Text = "1";
+                    string photo = Path.Combine(dir, "B002_C9_0001.jpg");
+                    PrintingTests.PrintAndWait(() => Priv.RunPumped(() => f.PrintLabel(), () => Priv.Get<Label>(f, "lblStatus").Text.Contains("📷")), 1);
+                    Assert.Contains("📷 " + photo, Priv.Get<Label>(f, "lblStatus").Text);
+                    Assert.True(File.Exists(photo));
+                }
             }
         }
 

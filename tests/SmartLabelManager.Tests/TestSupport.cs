@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -46,6 +49,50 @@ namespace SmartLabelManager.Tests
         public static void Pump()
         {
             for (int i = 0; i < 5; i++) Application.DoEvents();
+        }
+
+        /// <summary>
+        /// 运行 start，并在本线程上执行它的 await 后续，直到 done() 或 30 秒。
+        /// Mono 的 WindowsFormsSynchronizationContext 把后续投递给进程里第一个用 WinForms 的线程，
+        /// 而 xunit 的测试不一定跑在那个线程上，所以这里换成本线程的队列。
+        /// </summary>
+        public static void RunPumped(Action start, Func<bool> done)
+        {
+            var old = SynchronizationContext.Current;
+            var queue = new QueueContext();
+            SynchronizationContext.SetSynchronizationContext(queue);
+            try
+            {
+                start();
+                for (var end = DateTime.Now.AddSeconds(30); !done() && DateTime.Now < end; )
+                {
+                    Action next;
+                    if (queue.Items.TryTake(out next, 5)) next();
+                    Application.DoEvents();
+                }
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(old); }
+            if (!done()) throw new TimeoutException("not done in 30 s");
+        }
+
+        public static T Await<T>(Func<Task<T>> start)
+        {
+            Task<T> t = null;
+            RunPumped(() => t = start(), () => t.IsCompleted);
+            return t.GetAwaiter().GetResult();
+        }
+
+        public static void Await(Func<Task> start)
+        {
+            Task t = null;
+            RunPumped(() => t = start(), () => t.IsCompleted);
+            t.GetAwaiter().GetResult();
+        }
+
+        sealed class QueueContext : SynchronizationContext
+        {
+            public readonly BlockingCollection<Action> Items = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback d, object state) { Items.Add(() => d(state)); }
         }
     }
 }
