@@ -38,11 +38,6 @@ namespace SmartLabelManager
                 new XmlSerializer(typeof(List<ProductInfo>)).Serialize(fs, Products);
         }
 
-        public ProductInfo FindByCode(string code)
-        {
-            return Products.Find(p => p.Code == code);
-        }
-
         public void Delete(string code, string customer)
         {
             Products.RemoveAll(p => p.Code == code && p.Customer == customer);

@@ -43,7 +43,6 @@ namespace SmartLabelManager.Tests
                 var mgr = new ProductManager(LicenseHelper.AppDataDir);
                 mgr.Load();
                 Assert.Equal(new[] { "客户乙", "" }, mgr.Products.Select(p => p.Customer));
-                Assert.Equal("客户乙", mgr.FindByCode("A001").Customer);
             }
         }
 
