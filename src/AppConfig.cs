@@ -158,6 +158,7 @@ namespace SmartLabelManager
             ci.Text = text;
             _items.Add(ci);
             AddItemControl(ci);
+            FireChanged();
         }
 
         void AddImageItem()
@@ -180,6 +181,7 @@ namespace SmartLabelManager
                     }
                     _items.Add(ci);
                     AddItemControl(ci);
+                    FireChanged();
                 }
                 catch
                 {
@@ -192,6 +194,7 @@ namespace SmartLabelManager
         {
             _items.Clear();
             while (this.Controls.Count > 1) { var c = this.Controls[1]; this.Controls.Remove(c); c.Dispose(); }
+            FireChanged();
         }
 
         void AddItemControl(ContentItem ci)

@@ -121,14 +121,18 @@ namespace SmartLabelManager.Tests
             using (var f = Shown())
             {
                 var quality = Priv.Get<ContentEditorPanel>(f, "_qualityPanel");
+                var tools = ((ToolStrip)quality.Controls[0]).Items;
+                Func<string> saved = () => { var mgr = new ProductManager(LicenseHelper.AppDataDir); mgr.Load(); return mgr.Products[2].QualityRequirement; };
                 Quick(f, 1).PerformClick();
                 Assert.Empty(quality.GetItems());
-                ((ToolStrip)quality.Controls[0]).Items[0].PerformClick();      // 文字
+                tools[0].PerformClick();      // 文字
+                Quick(f, 0).PerformClick();
+                Quick(f, 1).PerformClick();   // 换个产品再回来, 新加的行还在
                 var box = quality.Controls[1].Controls.OfType<TextBox>().Single();
                 box.Text = "表面无油污";
-                var mgr = new ProductManager(LicenseHelper.AppDataDir);
-                mgr.Load();
-                Assert.Equal("T:表面无油污", mgr.Products[2].QualityRequirement);
+                Assert.Equal("T:表面无油污", saved());
+                tools[2].PerformClick();      // 清空
+                Assert.Equal("", saved());
             }
         }
     }
