@@ -633,6 +633,8 @@ namespace SmartLabelManager
                 return;
             _template = new LabelTemplate();
             _template.Name = "新模板_" + DateTime.Now.ToString("HHmmss");
+            if (_lstTemplates != null) _lstTemplates.SelectedIndex = -1;
+            cmbTemplateName.SelectedIndex = -1;
             _canvas.Template = _template;
             LoadTemplateToUI();
         }

@@ -177,6 +177,19 @@ namespace SmartLabelManager.Tests
                     list.SelectedIndex = 0;
                     Assert.Equal("大标签", canvas.Template.Name);
                     Assert.Equal(100m, Priv.Get<NumericUpDown>(f, "nudSizeW").Value);
+
+                    // 新建 → 是, 加一个文本, 保存: 存成新模板自己的名字, 列表里还选着的大标签不动
+                    var texts = Priv.AnswerMessageBoxes(DialogResult.Yes, () =>
+                    {
+                        Priv.Call(f, "NewTemplate");
+                        Priv.Call(f, "AddElementByType", "文本");
+                        Priv.Call(f, "SaveCurrentTemplate", false);
+                    });
+                    string name = canvas.Template.Name;
+                    Assert.StartsWith("新模板_", name);
+                    Assert.Equal("模板已保存: " + name, texts.Last());
+                    Assert.Single(tmgr.Load(name).Elements);
+                    Assert.Equal(100f, tmgr.Load("大标签").WidthMM);
                 }
             }
         }

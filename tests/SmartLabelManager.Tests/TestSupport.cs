@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -49,6 +51,26 @@ namespace SmartLabelManager.Tests
         public static void Pump()
         {
             for (int i = 0; i < 5; i++) Application.DoEvents();
+        }
+
+        /// <summary>运行 body，其间弹出的每个 MessageBox（Mono 里是模态窗口）都以 answer 关掉；返回它们的文字</summary>
+        public static List<string> AnswerMessageBoxes(DialogResult answer, Action body)
+        {
+            var texts = new List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.DialogResult == DialogResult.None).ToList())
+                    {
+                        texts.Add(Get<string>(box, "msgbox_text"));
+                        box.DialogResult = answer;
+                    }
+                };
+                timer.Start();
+                body();
+            }
+            return texts;
         }
 
         /// <summary>
