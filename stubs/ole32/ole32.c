@@ -12,6 +12,8 @@
  *
  * Build: gcc -shared -fPIC -o libole32.so ole32.c -lpthread
  */
+#define _GNU_SOURCE   /* dladdr */
+#include <dlfcn.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -515,6 +517,17 @@ static void render(Filter *f, uint8_t *buf, int n)
     }
 }
 
+/* Mono unloads this library while the runtime shuts down.  A camera that still streams then (Windows
+   just ends the process with the graph running) must neither call into the dying runtime nor run in
+   unmapped code: the library keeps itself loaded, and stops delivering frames once the runtime is going away. */
+static int (*runtime_shutting_down)(void);
+__attribute__((constructor)) static void stay_loaded(void)
+{
+    Dl_info self;
+    if (dladdr((void *)stay_loaded, &self)) dlopen(self.dli_fname, RTLD_NOW | RTLD_NODELETE);
+    runtime_shutting_down = (int (*)(void))dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
+}
+
 /* IMemInputPin::Receive(sample).  Called on a short-lived thread per frame: a thread that calls into
    Mono stays attached to it as a foreground thread, and Mono would then wait for the streaming loop
    at exit if a camera is never closed (Windows would just end the process). */
@@ -531,7 +544,8 @@ static void *stream(void *arg)
     pthread_t t;
     for (int n = 0; g->running; n++) {
         render(g->capture, g->sample.buf, n);
-        if (pthread_create(&t, NULL, deliver, g) == 0) pthread_join(t, NULL);
+        if (!(runtime_shutting_down && runtime_shutting_down()) && pthread_create(&t, NULL, deliver, g) == 0)
+            pthread_join(t, NULL);
         for (int ms = 0; ms < 66 && g->running; ms += 6) usleep(6000);  /* about 15 frames a second */
     }
     return NULL;

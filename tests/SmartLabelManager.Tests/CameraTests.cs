@@ -100,6 +100,40 @@ namespace SmartLabelManager.Tests
         }
 
         [Fact]
+        public void SettingsWindowOpensTheSavedCameraAndItsButtonOnlyClosesIt()
+        {
+            using (new TempAppData())
+            {
+                File.WriteAllLines(Path.Combine(LicenseHelper.AppDataDir, "config.ini"), new[] { "camera_enabled=1", "camera_index=1" });
+                OnOwnThread(() =>
+                {
+                    var f = new AiTestForm();
+                    try
+                    {
+                        Thread.Sleep(500);                            // 窗口显示得比扫描慢时
+                        f.Show();
+                        var cmb = Priv.Get<ComboBox>(f, "cmbCameraIndex");
+                        var btn = Priv.Get<Button>(f, "btnCamAction");
+                        PumpUntil(() => btn.Text == "关闭", 5000);   // 打开窗口即扫描, 选中保存的摄像头并启用
+                        Assert.Equal(2, cmb.Items.Count);
+                        Assert.Equal(1, cmb.SelectedIndex);
+                        Assert.Equal("关闭", btn.Text);
+                        btn.PerformClick();
+                        PumpUntil(() => false, 1500);                 // 不重扫, 也不重开
+                        Assert.Equal("刷新", btn.Text);
+                        Assert.Null(Priv.Get<DirectShowCamera>(f, "_camera"));
+                    }
+                    finally { f.Close(); }
+                });
+            }
+        }
+
+        static void PumpUntil(Func<bool> done, int ms)
+        {
+            for (var end = DateTime.Now.AddMilliseconds(ms); !done() && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+        }
+
+        [Fact]
         public void OpenMissingCameraFailsWithLastError()
         {
             DirectShowCamera.LastError = "";

@@ -59,7 +59,7 @@ namespace SmartLabelManager
 
             LoadConfig();
 
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            this.Load += (s, e) => System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
                 RefreshCameraList();
             });
@@ -466,6 +466,7 @@ namespace SmartLabelManager
                                     lblCamStatus.Text = "◉  摄像头: 运行中";
                                     lblCamStatus.ForeColor = Color.FromArgb(5, 150, 105);
                                     btnCamAction.Click -= BtnCamAction_Refresh;
+                                    btnCamAction.Click -= BtnCamAction_Close;
                                     btnCamAction.Click += BtnCamAction_Close;
                                     btnCamAction.Text = "关闭";
                                     btnCamAction.BackColor = CLR_DANGER;
@@ -526,6 +527,7 @@ namespace SmartLabelManager
             try
             {
                 btnCamAction.Click -= BtnCamAction_Close;
+                btnCamAction.Click -= BtnCamAction_Refresh;
                 btnCamAction.Click += BtnCamAction_Refresh;
                 btnCamAction.Text = "刷新";
                 btnCamAction.BackColor = Color.FromArgb(37, 99, 235);
