@@ -100,8 +100,8 @@ namespace SmartLabelManager.Tests
         public static T Await<T>(Func<Task<T>> start)
         {
             Task<T> t = null;
-            RunPumped(() => t = start(), () => t.IsCompleted);
-            return t.GetAwaiter().GetResult();
+            Await(() => (Task)(t = start()));
+            return t.Result;
         }
 
         public static void Await(Func<Task> start)
