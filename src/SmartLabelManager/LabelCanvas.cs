@@ -83,11 +83,19 @@ namespace SmartLabelManager
             return new RectangleF(ORIGIN + x * _scale, ORIGIN + y * _scale, w * _scale, h * _scale);
         }
 
+        // 与打印一致：整张标签等比缩进页边距以内
+        private float Fit()
+        {
+            return Math.Min((_template.WidthMM - _template.LeftMargin - _template.RightMargin) / _template.WidthMM,
+                            (_template.HeightMM - _template.TopMargin - _template.BottomMargin) / _template.HeightMM);
+        }
+
         private RectangleF ElementRect(LabelElement el)
         {
-            float w = el.Type == LabelElementType.Line && el.Width <= 0 ? _template.WidthMM - el.X : el.Width;
+            float f = Fit();
+            float w = el.Type == LabelElementType.Line && el.Width <= 0 ? (_template.WidthMM - _template.LeftMargin - _template.RightMargin) / f - el.X : el.Width;
             // 与打印一致：元素坐标从页边距起算
-            return ToScreen(_template.LeftMargin + el.X, _template.TopMargin + el.Y, w, Math.Max(el.Height, 1f / _scale));
+            return ToScreen(_template.LeftMargin + el.X * f, _template.TopMargin + el.Y * f, w * f, Math.Max(el.Height * f, 1f / _scale));
         }
 
         private RectangleF HandleRect(LabelElement el)
@@ -207,7 +215,7 @@ namespace SmartLabelManager
                 text = FieldResolver(el.DataBind);
             else if (el.Type == LabelElementType.DateTime && string.IsNullOrEmpty(text))
                 text = "yyyy-MM-dd HH:mm";
-            if (!string.IsNullOrEmpty(text) && (text.Contains("yy") || text.Contains("MM") || text.Contains("dd")))
+            if (!el.IsBound && !string.IsNullOrEmpty(text) && (text.Contains("yy") || text.Contains("MM") || text.Contains("dd")))
             {
                 try { text = DateTime.Now.ToString(text); }
                 catch { }
@@ -243,8 +251,8 @@ namespace SmartLabelManager
                 Cursor = SelectedElement != null && HandleRect(SelectedElement).Contains(e.Location) ? Cursors.SizeNWSE : Cursors.Default;
                 return;
             }
-            float dx = (float)Math.Round((e.X - _dragStart.X) / _scale, 1);
-            float dy = (float)Math.Round((e.Y - _dragStart.Y) / _scale, 1);
+            float dx = (float)Math.Round((e.X - _dragStart.X) / _scale / Fit(), 1);
+            float dy = (float)Math.Round((e.Y - _dragStart.Y) / _scale / Fit(), 1);
             if (_resizing)
             {
                 SelectedElement.Width = Math.Max(1f, _startRect.Width + dx);

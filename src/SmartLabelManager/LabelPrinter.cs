@@ -40,6 +40,9 @@ namespace SmartLabelManager
         public string Location { get; set; }
         public string Remark { get; set; }
 
+        /// <summary>试打印时画出可打印区（虚线），便于校对；正式标签不画</summary>
+        public bool ShowDebugFrame { get; set; }
+
         private static int _serialCounter = 0;
 
         public LabelPrinter(string printerName, string companyName)
@@ -115,15 +118,15 @@ namespace SmartLabelManager
             Rectangle mb = e.MarginBounds;
             float marginX = mb.Left;
             float marginY = mb.Top;
-            float paperW = Template.WidthMM / 25.4f * 100f;
-            float paperH = Template.HeightMM / 25.4f * 100f;
+            float paperW = mb.Width;
+            float paperH = mb.Height;
 
-            // 缩放（等比 fit）
+            // 缩放（等比 fit 进 MarginBounds）
             float sx = paperW / tplWmm;
             float sy = paperH / tplHmm;
             float scale = Math.Min(sx, sy);
 
-            // 防裁剪：以 MarginBounds 起点 + 标签尺寸为画布
+            // 防裁剪：以 MarginBounds（纸张减去边距）为画布
             RectangleF canvas = new RectangleF(marginX, marginY, paperW, paperH);
             g.SetClip(canvas);
 
@@ -216,8 +219,9 @@ namespace SmartLabelManager
             }
 
             // 调试框：画出可打印区（用虚线，便于校对有没有再被切）
-            using (Pen p = new Pen(Color.FromArgb(80, 80, 80), 0.5f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
-                g.DrawRectangle(p, marginX, marginY, paperW, paperH);
+            if (ShowDebugFrame)
+                using (Pen p = new Pen(Color.FromArgb(80, 80, 80), 0.5f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
+                    g.DrawRectangle(p, marginX, marginY, paperW, paperH);
 
             g.ResetClip();
             e.HasMorePages = false;
@@ -240,7 +244,7 @@ namespace SmartLabelManager
                 g.DrawString("批号: " + BatchNo + "  包装版本: " + Customer, small, Brushes.Black, x, y + 55);
                 g.DrawString("净重: " + Weight.ToString("F2") + " kg", hg, Brushes.Black, x, y + 75);
                 g.DrawString("金额: ¥" + Amount.ToString("F2"), hg, Brushes.Black, x, y + 105);
-                g.DrawString("规格: " + Spec + "  质量: 合格", small, Brushes.Black, x, y + 140);
+                g.DrawString("规格: " + Spec + "  质量: " + QualityStatus, small, Brushes.Black, x, y + 140);
                 g.DrawString("操作: " + Operator + "  班组: " + Team + "  工序: " + Process, small, Brushes.Black, x, y + 160);
                 g.DrawString(DateTime.Now.ToString("yyyy-MM-dd HH:mm"), small, Brushes.Black, x, y + 180);
                 g.DrawLine(pen, x + 5, y + 205, x + w - 5, y + 205);
@@ -288,7 +292,8 @@ namespace SmartLabelManager
                 result = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
             }
 
-            if (!string.IsNullOrEmpty(result))
+            // 日期格式只用于模板里写的内容，不用于绑定的业务数据
+            if (!el.IsBound && !string.IsNullOrEmpty(result))
             {
                 if (result.Contains("yy") || result.Contains("MM") || result.Contains("dd"))
                 {

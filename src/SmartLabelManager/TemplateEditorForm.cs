@@ -352,7 +352,8 @@ namespace SmartLabelManager
             this.KeyPreview = true;
             this.KeyDown += (s, e) =>
             {
-                if (e.KeyCode == Keys.Delete)
+                // 正在文本框/数字框里编辑时，Delete 只删字符
+                if (e.KeyCode == Keys.Delete && !(ActiveControl is TextBoxBase) && !(ActiveControl is UpDownBase))
                 {
                     _canvas.DeleteSelected();
                     UpdateSelectionInfo();
@@ -747,6 +748,7 @@ namespace SmartLabelManager
             testPrinter.PieceCount = "10";
             testPrinter.SerialNo = "001";
             testPrinter.CompanyName = "智能标签管理系统";
+            testPrinter.ShowDebugFrame = true;
 
             testPrinter.Print();
         }

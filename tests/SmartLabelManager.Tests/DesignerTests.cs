@@ -137,6 +137,10 @@ namespace SmartLabelManager.Tests
                 Priv.Call(f, "OnKeyDown", new KeyEventArgs(Keys.Delete));
                 Assert.DoesNotContain(second, els);
                 Assert.Equal(4, els.Count);
+                Mouse(canvas, "Down", 100, 230);               // 净重 at Y=20 mm
+                f.ActiveControl = Priv.Get<TextBox>(f, "txtFontSize");
+                Priv.Call(f, "OnKeyDown", new KeyEventArgs(Keys.Delete));   // 在字号框里删字符, 不删元素
+                Assert.Equal(4, els.Count);
             }
         }
 
