@@ -28,6 +28,7 @@ namespace SmartLabelManager
 
         private static Guid CLSID_MemoryAllocator = new Guid("1E651CC0-B199-11D0-8212-00C04FC32C45");
         private static Guid IID_IMemAllocator = new Guid("56A8689C-0Ad4-11CE-B03A-0020AF0BA770");
+        private static Guid FORMAT_VideoInfo = new Guid("05589F80-C356-11CE-BF01-00AA0055595A");
 
         public int GetClassID_MF(out Guid pClassID) { pClassID = new Guid("00000000-0000-0000-0000-00000000D5A1"); return 0; }
         public int Stop_MF() { GfLog.W("MF.Stop"); _state = 0; return 0; }
@@ -84,12 +85,26 @@ namespace SmartLabelManager
         public int ReceiveConnection(IPinNative pConnector, [In] ref AMMediaTypeNative pmt)
         {
             try { Console.WriteLine($"[GF] ReceiveConnection cbFmt={pmt.cbFormat} ls={pmt.lSampleSize}"); } catch { }
-            _connected = true; _connectedType = pmt; return 0;
+            _connected = true; _connectedType = pmt; _connectedType.pbFormat = CopyFormat(pmt);
+            // 帧尺寸取自连接格式 (VIDEOINFOHEADER.bmiHeader 的 biWidth / biHeight)
+            if (pmt.formattype == FORMAT_VideoInfo && pmt.cbFormat >= 88) { _frameWidth = Marshal.ReadInt32(pmt.pbFormat, 52); _frameHeight = Math.Abs(Marshal.ReadInt32(pmt.pbFormat, 56)); }
+            return 0;
+        }
+
+        // 格式块归上游所有, 连接后可能被释放: 保存一份副本, ConnectionMediaType 再交给调用方一份 (由调用方释放)
+        private static IntPtr CopyFormat(AMMediaTypeNative mt)
+        {
+            if (mt.pbFormat == IntPtr.Zero || mt.cbFormat <= 0) return IntPtr.Zero;
+            byte[] block = new byte[mt.cbFormat];
+            Marshal.Copy(mt.pbFormat, block, 0, block.Length);
+            IntPtr copy = Marshal.AllocCoTaskMem(block.Length);
+            Marshal.Copy(block, 0, copy, block.Length);
+            return copy;
         }
         public int Disconnect() { GfLog.W("[GF] Disconnect"); _connected = false; return 0; }
 
         public int ConnectedTo(out IPinNative ppPin) { GfLog.W("[GF] ConnectedTo"); ppPin = null; return _connected ? 0 : unchecked((int)0x80040209); }
-        public int ConnectionMediaType(out AMMediaTypeNative pmt) { GfLog.W("[GF] ConnectionMediaType"); pmt = _connectedType; return 0; }
+        public int ConnectionMediaType(out AMMediaTypeNative pmt) { GfLog.W("[GF] ConnectionMediaType"); pmt = _connectedType; pmt.pbFormat = CopyFormat(_connectedType); return 0; }
 
         public int QueryPinInfo(out PinInfoNative pInfo)
         {
@@ -178,7 +193,7 @@ namespace SmartLabelManager
                     {
                         int guessW = (int)Math.Round(Math.Sqrt(pixels * 4.0 / 3.0));
                         int guessH = pixels / guessW;
-                        while (guessW * guessH * 2 < size) { guessW++; guessH = pixels / guessW; }
+                        while (guessW * guessH < pixels) { guessW++; guessH = pixels / guessW; }
                         if (guessW > 0 && guessH > 0 && guessW * guessH * 2 <= size) { w = guessW; h = guessH; }
                     }
                 }

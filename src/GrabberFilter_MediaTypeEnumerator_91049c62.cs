@@ -25,7 +25,7 @@ namespace SmartLabelManager
                     BitConverter.GetBytes(480).CopyTo(bmiBytes, 56);
                     BitConverter.GetBytes((short)1).CopyTo(bmiBytes, 60);
                     BitConverter.GetBytes((short)16).CopyTo(bmiBytes, 62);
-                    BitConverter.GetBytes(0x32595959).CopyTo(bmiBytes, 64);
+                    BitConverter.GetBytes(0x32595559).CopyTo(bmiBytes, 64);
                     BitConverter.GetBytes(640 * 480 * 2).CopyTo(bmiBytes, 68);
 
                     AMMediaTypeNative amt = new AMMediaTypeNative();

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace SmartLabelManager
 {
-    [Guid("56A86893-0Ad4-11CE-B03A-0020AF0BA770")]
+    [Guid("89C31040-846B-11CE-97D3-00AA0055595A")]
     [ComVisible(true)]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IEnumMediaTypesNative2

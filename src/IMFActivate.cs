@@ -6,7 +6,7 @@ using System.Text;
 namespace SmartLabelManager
 {
     [ComImport]
-    [Guid("B8E6318A-D255-4F15-BF2D-5B2C5F3A9D3A")]
+    [Guid("7FEE9E9A-4A89-47A6-899C-B6A53A70FB67")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IMFActivate
     {

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 namespace SmartLabelManager
 {
     [ComImport]
-    [Guid("B8E6318A-D255-4F15-BF2D-5B2C5F3A9D3A")]
+    [Guid("045FA593-8799-42B8-BC8D-8968C6453507")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IMFMediaBuffer
     {

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 namespace SmartLabelManager
 {
     [ComImport]
-    [Guid("70AE66F2-C809-4E4F-8915-BDCB406B7993")]
+    [Guid("279A808D-AEC7-40C8-9C6B-A6B492C78A66")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IMFMediaSourceForReader
     {
@@ -18,13 +18,15 @@ namespace SmartLabelManager
         [MethodImpl(MethodImplOptions.PreserveSig)]
         int QueueEvent(int met, ref Guid guidExtendedType, int hrStatus, IntPtr pvValue);
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        int CreatePresentationDescriptor(IntPtr ppPresentationDescriptor);
-        [MethodImpl(MethodImplOptions.PreserveSig)]
         int GetCharacteristics(out int pdwCharacteristics);
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        int Pause();
+        int CreatePresentationDescriptor(IntPtr ppPresentationDescriptor);
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int Start(IntPtr pPresentationDescriptor, IntPtr pguidTimeFormat, IntPtr pvarStartPosition);
         [MethodImpl(MethodImplOptions.PreserveSig)]
         int Stop();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        int Pause();
         [MethodImpl(MethodImplOptions.PreserveSig)]
         int Shutdown();
     }

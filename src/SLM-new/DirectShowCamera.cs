@@ -306,7 +306,7 @@ namespace SmartLabelManager
             BitConverter.GetBytes(height).CopyTo(b, 56);
             BitConverter.GetBytes((short)1).CopyTo(b, 60);
             BitConverter.GetBytes((short)16).CopyTo(b, 62);
-            BitConverter.GetBytes(844716377).CopyTo(b, 64); // "YUY2"
+            BitConverter.GetBytes(844715353).CopyTo(b, 64); // "YUY2"
             BitConverter.GetBytes(width * height * 2).CopyTo(b, 68);
 
             AMT m = default(AMT);

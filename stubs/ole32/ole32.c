@@ -36,6 +36,7 @@ typedef HRESULT (*FN)();   /* a vtable slot (plain C ABI; Mono's StdCall is the 
 #define REGDB_E_CLASSNOTREG ((HRESULT)0x80040154)
 #define VFW_E_NOT_CONNECTED ((HRESULT)0x80040209)
 #define VFW_E_ALREADY_CONNECTED ((HRESULT)0x80040204)
+#define VFW_E_INVALIDMEDIATYPE ((HRESULT)0x80040200)
 
 #define DS_GUID(name, d1, d2, d3, a, b, c, d, e, f, g, h) \
     static const GUID name = {d1, d2, d3, {a, b, c, d, e, f, g, h}}
@@ -281,10 +282,14 @@ static HRESULT cfg_setformat(Obj *o, const AM_MEDIA_TYPE *mt)
 {
     Filter *f = o->owner;
     int32_t w, h;
+    uint32_t fourcc;
     if (!mt || !mt->pbFormat || mt->cbFormat < 88) return E_POINTER;
     if (f->meminput) return VFW_E_ALREADY_CONNECTED;   /* the frame size is fixed once connected */
     memcpy(&w, mt->pbFormat + 52, 4);
     memcpy(&h, mt->pbFormat + 56, 4);
+    memcpy(&fourcc, mt->pbFormat + 64, 4);
+    /* like a driver, it takes only the format it streams: YUY2, with biCompression matching the subtype */
+    if (!eq(&mt->subtype, &MEDIASUBTYPE_YUY2) || fourcc != MEDIASUBTYPE_YUY2.d1) return VFW_E_INVALIDMEDIATYPE;
     if (w <= 0 || h <= 0 || w > 4096 || h > 4096 || w % 2) return E_INVALIDARG;
     f->width = w;
     f->height = h;

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -50,6 +52,48 @@ namespace SmartLabelManager.Tests
                     AssertNear(Color.Blue, bmp.GetPixel(520, 100));
                     AssertNear(Color.Black, bmp.GetPixel(600, 100));
                 }
+                using (var cam = new DirectShowCamera())
+                {
+                    Assert.True(cam.Open(0, 1280, 720), DirectShowCamera.LastError);
+                    cam.Start();
+                    Bitmap bmp = null;
+                    for (int i = 0; i < 40 && bmp == null; i++) { Thread.Sleep(50); bmp = cam.CaptureFrame(); }
+                    Assert.Equal(new Size(1280, 720), bmp.Size);   // 宽屏: 尺寸取自连接格式, 不按 4:3 猜
+                    AssertNear(Color.Blue, bmp.GetPixel(1040, 100));
+                    // 替身在 ReceiveConnection 之后就释放了它的格式块: 每次 ConnectionMediaType 交出一份自己的副本
+                    var grabber = Priv.Get<GrabberFilter>(cam, "_grabber");
+                    AMMediaTypeNative a, b;
+                    grabber.ConnectionMediaType(out a);
+                    grabber.ConnectionMediaType(out b);
+                    Assert.NotEqual(a.pbFormat, b.pbFormat);
+                    Assert.Equal(1280, Marshal.ReadInt32(a.pbFormat, 52));
+                    Marshal.FreeCoTaskMem(a.pbFormat);
+                    Marshal.FreeCoTaskMem(b.pbFormat);
+                }
+            });
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        delegate int EnumNext(IntPtr self, int count, IntPtr types, IntPtr fetched);
+
+        [Fact]
+        public void GrabberOffersYuy2ThroughIEnumMediaTypes()
+        {
+            OnOwnThread(() =>
+            {
+                // 上游引脚连接时的做法: EnumMediaTypes, QueryInterface(IID_IEnumMediaTypes), Next
+                IntPtr e, types;
+                new GrabberFilter().EnumMediaTypes(out e);
+                var iid = new Guid("89C31040-846B-11CE-97D3-00AA0055595A");
+                Assert.Equal(0, Marshal.QueryInterface(e, ref iid, out types));
+                var next = (EnumNext)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(Marshal.ReadIntPtr(types), 3 * IntPtr.Size), typeof(EnumNext));
+                IntPtr slot = Marshal.AllocCoTaskMem(IntPtr.Size);
+                Assert.Equal(0, next(types, 1, slot, IntPtr.Zero));
+                var mt = (AMMediaTypeNative)Marshal.PtrToStructure(Marshal.ReadIntPtr(slot), typeof(AMMediaTypeNative));
+                Assert.Equal(mt.subtype.ToByteArray().Take(4), BitConverter.GetBytes(Marshal.ReadInt32(mt.pbFormat, 64)));   // biCompression = 子类型的 FourCC
+                Marshal.FreeCoTaskMem(slot);
+                Marshal.Release(types);
+                Marshal.Release(e);
             });
         }
 

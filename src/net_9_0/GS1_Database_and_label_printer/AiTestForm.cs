@@ -411,6 +411,7 @@ namespace SmartLabelManager
         {
             if (_previewStarting) return;
             _previewStarting = true;
+            bool opening = false;   // 后台打开期间保持 _previewStarting, 其间的刷新/切换不再开第二个摄像头
             try {
                 StopPreview();
                 CloseCamera(); // 先关闭已打开的摄像头
@@ -452,6 +453,7 @@ namespace SmartLabelManager
                     {
                         this.BeginInvoke((Action)(() =>
                         {
+                            _previewStarting = false;
                             try
                             {
                                 if (openOk && startOk)
@@ -494,12 +496,13 @@ namespace SmartLabelManager
                     }
                     catch { }
                 });
+                opening = true;
             } catch (Exception ex) {
                 Log("❌ 启动摄像头异常: " + ex.Message);
                 Log("   " + ex.StackTrace);
                 CloseCamera();
                 chkEnable.Checked = false;
-            } finally { _previewStarting = false; }
+            } finally { if (!opening) _previewStarting = false; }
         }
 
         private void StopPreview()
@@ -774,7 +777,7 @@ namespace SmartLabelManager
                     Log("    重新扫描摄像头...");
                     RefreshCameraList();
                     Log("    尝试自动打开...");
-            if (_cameraList.Count > 0) { chkEnable.Checked = true; StartPreview(); }
+            if (_cameraList.Count > 0) { _chkChanging = true; chkEnable.Checked = true; _chkChanging = false; StartPreview(); }
                     else { Log("❌ 摄像头仍未检测到，请检查 USB 连接"); }
                 });
             });
