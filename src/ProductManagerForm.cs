@@ -631,6 +631,8 @@ namespace SmartLabelManager
                 item.SubItems.Add(pi.Process);
                 item.SubItems.Add(pi.UnitWeight);
                 item.SubItems.Add(pi.TemplateName);
+                item.SubItems.Add(pi.ImagePath);   // 图片
+                item.SubItems.Add("");             // 序号 (UpdateSeqColumn)
                 item.SubItems.Add(pi.BoxSpec);
                 item.SubItems.Add(pi.QtyPerCase);
                 item.SubItems.Add(pi.SeparatorQty);

@@ -436,8 +436,10 @@ namespace SmartLabelManager
                             }
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        var we = ex as WebException;   // 404 等错误响应也要释放, 否则连接一直被占着
+                        if (we != null && we.Response != null) we.Response.Dispose();
                         if (i > 0) break; // 后续图片不存在就停止
                     }
                 }

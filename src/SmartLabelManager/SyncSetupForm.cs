@@ -107,6 +107,8 @@ namespace SmartLabelManager
                 IntegralHeight = false, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle
             };
             chkCloudList.SelectedIndexChanged += ChkCloudList_SelectedIndexChanged;
+            // 再点已选中的项或按空格只改勾选、不改选中: ItemCheck 时勾选数尚未更新, 之后再刷新按钮
+            chkCloudList.ItemCheck += (s, e) => BeginInvoke((MethodInvoker)(() => ChkCloudList_SelectedIndexChanged(s, e)));
             root.Controls.Add(chkCloudList, 0, row++);
 
             // 下载按钮 + 进度

@@ -71,6 +71,12 @@ namespace SmartLabelManager.Tests
                 Priv.Await(() => (Task)Priv.Call(f, "BrowseCloudAsync"));
                 var listed = Priv.Get<CheckedListBox>(f, "chkCloudList").Items.Cast<CloudProductBrief>().Select(b => b.Code);
                 Assert.Equal(codes, listed.Where(c => c.StartsWith("PG")).OrderBy(c => c));
+                var list = Priv.Get<CheckedListBox>(f, "chkCloudList");
+                f.Show();
+                list.SelectedIndex = 0;
+                list.SetItemChecked(0, true);                  // 勾选已选中的项: 选中不变
+                Priv.Pump();
+                Assert.Equal("📥 下载选中(1)", Priv.Get<Button>(f, "btnDownloadSelected").Text);
             }
         }
 

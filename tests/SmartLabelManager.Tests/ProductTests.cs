@@ -13,7 +13,7 @@ namespace SmartLabelManager.Tests
         public static ProductManager ThreeProducts()
         {
             var mgr = new ProductManager(LicenseHelper.AppDataDir);
-            mgr.Products.Add(new ProductInfo { Code = "A001", Name = "轴承", Customer = "客户甲", Batch = "B1", Spec = "Φ60", TemplateName = "大标签",
+            mgr.Products.Add(new ProductInfo { Code = "A001", Name = "轴承", Customer = "客户甲", Batch = "B1", Spec = "Φ60", TemplateName = "大标签", BoxSpec = "60×40", ImagePath = "A001_客户甲",
                 QualityRequirement = "T:无划痕\nT:尺寸公差±0.1", PackageRequirement = "T:每箱50个" });
             mgr.Products.Add(new ProductInfo { Code = "A001", Name = "轴承", Customer = "客户乙", Batch = "B2", Price = "12.5", TareWeight = "0.3", UnitWeight = "0.25" });
             mgr.Products.Add(new ProductInfo { Code = "B002", Name = "垫片", Customer = "", Batch = "C9" });
@@ -68,6 +68,7 @@ namespace SmartLabelManager.Tests
                 Assert.Single(List(f).Items.Cast<ListViewItem>());
                 Priv.Get<TextBox>(f, "txtSearch").Text = "大标签";
                 Assert.Equal("客户甲", List(f).Items[0].SubItems[5].Text);
+                Assert.Equal(new[] { "大标签", "A001_客户甲", "" }, List(f).Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(10).Take(3).Select(s => s.Text));   // 模板, 图片, 序号
                 List(f).Items[0].Selected = true;
                 string info = Priv.Get<RichTextBox>(f, "rtbInfo").Text;
                 Assert.Contains("【质量要求】", info);
