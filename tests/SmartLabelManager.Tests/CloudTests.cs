@@ -69,9 +69,9 @@ namespace SmartLabelManager.Tests
             using (var f = Form(Mgr(), S.Url, "demo"))
             {
                 Priv.Await(() => (Task)Priv.Call(f, "BrowseCloudAsync"));
-                var listed = Priv.Get<CheckedListBox>(f, "chkCloudList").Items.Cast<CloudProductBrief>().Select(b => b.Code);
-                Assert.Equal(codes, listed.Where(c => c.StartsWith("PG")).OrderBy(c => c));
                 var list = Priv.Get<CheckedListBox>(f, "chkCloudList");
+                var listed = list.Items.Cast<CloudProductBrief>().Select(b => b.Code);
+                Assert.Equal(codes, listed.Where(c => c.StartsWith("PG")).OrderBy(c => c));
                 f.Show();
                 list.SelectedIndex = 0;
                 list.SetItemChecked(0, true);                  // 勾选已选中的项: 选中不变
