@@ -86,9 +86,9 @@ namespace SmartLabelManager
                     }
                     else if (l.StartsWith("camera_index="))
                     {
-                        int val2 = 0;
-                        int.TryParse(l.Substring(13).Trim(), out val2);
-                        cmbCameraIndex.Tag = val2;
+                        int camIndex = 0;
+                        int.TryParse(l.Substring(13).Trim(), out camIndex);
+                        cmbCameraIndex.Tag = camIndex;
                     }
                     else if (l.StartsWith("camera_photo_mode="))
                     {
@@ -255,7 +255,7 @@ namespace SmartLabelManager
             btnDiag.Click += BtnDiag_Click;
             actionPanel.Controls.Add(btnDiag);
 
-            var btnKill = new Button { Text = "🔫 强制释放", Height = 28, Width = 90, Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(220, 38, 38), ForeColor = Color.White, FlatAppearance = { BorderSize = 0 } };
+            var btnKill = new Button { Text = "🔫 强制释放", Height = 28, Width = 90, Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), FlatStyle = FlatStyle.Flat, BackColor = CLR_DANGER, ForeColor = Color.White, FlatAppearance = { BorderSize = 0 } };
             btnKill.Click += BtnKill_Click;
 
             var btnParams = new Button { Text = "参数调节", Height = 28, Width = 90, Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(16, 185, 129), ForeColor = Color.White, FlatAppearance = { BorderSize = 0 } };

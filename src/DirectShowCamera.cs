@@ -229,7 +229,7 @@ namespace SmartLabelManager
                 if (hr < 0) { LastError = "AddFilter 失败 0x" + hr.ToString("X8"); return false; }
 
                 // 找输出引脚
-                _pCapOut = FindPin(_pCapFilter, 1);
+                _pCapOut = FindPin(_pCapFilter, (int)PinDirectionNative.Output);
                 if (_pCapOut == IntPtr.Zero) { LastError = "找不到输出引脚"; return false; }
 
                 // 设置分辨率

@@ -45,8 +45,8 @@ namespace SmartLabelManager
         public event Action<byte[], int, int> FrameReceived;
 
         public byte[] LatestFrame { get { lock (_frameLock) return _latestFrame; } }
-        public int FrameWidth2 { get { return _frameWidth; } }
-        public int FrameHeight2 { get { return _frameHeight; } }
+        public int FrameWidth { get { return _frameWidth; } }
+        public int FrameHeight { get { return _frameHeight; } }
         public long FrameCount { get { return _frameCount; } }
         public bool IsConnected { get { return _connected; } }
 
@@ -172,9 +172,9 @@ namespace SmartLabelManager
             {
                 IntPtr vtblArr = Marshal.ReadIntPtr(pSample);
                 IntPtr fnPtr = Marshal.ReadIntPtr(vtblArr, 3 * IntPtr.Size);
-                var getPoint = (GetPointerFn)Marshal.GetDelegateForFunctionPointer(fnPtr, typeof(GetPointerFn));
+                var getPointer = (GetPointerFn)Marshal.GetDelegateForFunctionPointer(fnPtr, typeof(GetPointerFn));
                 IntPtr pData;
-                int hr = getPoint(pSample, out pData);
+                int hr = getPointer(pSample, out pData);
                 if (hr != 0 || pData == IntPtr.Zero) return 0;
 
                 int size = _connectedType.lSampleSize;
