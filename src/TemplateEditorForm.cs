@@ -399,7 +399,7 @@ namespace SmartLabelManager
             nud.ValueChanged += (s, e) => UpdateCanvasFromUI();
             pnl.Controls.Add(lbl);
             pnl.Controls.Add(nud);
-            tp.Controls.Add(pnl, tp.ColumnCount > 0 ? (tp.RowCount > 0 ? 0 : 0) : 0, 0);
+            tp.Controls.Add(pnl, 0, 0);
         }
 
         private void RefreshTemplateList()
