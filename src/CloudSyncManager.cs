@@ -212,8 +212,7 @@ namespace SmartLabelManager
                             var pageDict = JsonHelper.DeserializeDict(body);
                             if (pageDict != null && pageDict.ContainsKey("pagination"))
                             {
-                                var pagination = pageDict["pagination"];
-                                var pagDict = pagination as Dictionary<string, object>;
+                                var pagDict = pageDict["pagination"] as Dictionary<string, object>;
                                 if (pagDict != null && pagDict.ContainsKey("totalPages"))
                                     totalPages = Convert.ToInt32(pagDict["totalPages"]);
                             }
@@ -413,7 +412,6 @@ namespace SmartLabelManager
 
                 // 遍历下载 00.jpg ~ 19.jpg
                 int downloaded = 0;
-                int consecutiveFail = 0;
                 for (int i = 0; i < 20; i++)
                 {
                     try

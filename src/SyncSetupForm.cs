@@ -12,7 +12,7 @@ namespace SmartLabelManager
     /// 云同步设置窗口
     /// 两种方式：
     ///   1. "推送本地→云端" - 把全部本地产品推送到云端（上传）
-    ///   2. "拉取云端→本地" - 从云端实际拉数据到本地（真正的下载）
+    ///   2. "拉取云端→本地" - 从云端实际拉数据到本地
     /// </summary>
     public class SyncSetupForm : Form
     {
@@ -227,7 +227,7 @@ namespace SmartLabelManager
             SetBusy(false);
         }
 
-        // ===== 下载选中的产品（真正下载）=====
+        // ===== 下载选中的产品 =====
         private async Task DownloadSelectedAsync()
         {
             var selected = new List<CloudProductBrief>();
