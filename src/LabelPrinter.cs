@@ -237,6 +237,7 @@ namespace SmartLabelManager
             using (Font small = new Font("Microsoft Sans Serif", 10))
             using (Font lg = new Font("Arial", 14, FontStyle.Bold))
             using (Font hg = new Font("Arial", 20, FontStyle.Bold))
+            using (Font code = new Font("Courier New", 10))
             using (Pen pen = new Pen(Color.Black, 1))
             {
                 g.DrawString(string.IsNullOrEmpty(CompanyName) ? "智能标签管理系统" : CompanyName, bold, Brushes.Black, x, y);
@@ -248,7 +249,7 @@ namespace SmartLabelManager
                 g.DrawString("操作: " + Operator + "  班组: " + Team + "  工序: " + Process, small, Brushes.Black, x, y + 160);
                 g.DrawString(DateTime.Now.ToString("yyyy-MM-dd HH:mm"), small, Brushes.Black, x, y + 180);
                 g.DrawLine(pen, x + 5, y + 205, x + w - 5, y + 205);
-                g.DrawString("*" + Barcode + "*", new Font("Courier New", 10), Brushes.Black, x, y + 210);
+                g.DrawString("*" + Barcode + "*", code, Brushes.Black, x, y + 210);
             }
         }
 

@@ -126,7 +126,7 @@ namespace SmartLabelManager
                 float.TryParse(GetNodeText(doc, "BottomMargin"), out t.BottomMargin);
                 t.PaperSizeName = GetNodeText(doc, "PaperSizeName");
                 int cop = 1;
-                int.TryParse(GetNodeText(doc, "Copies"), out cop);
+                if (!int.TryParse(GetNodeText(doc, "Copies"), out cop)) cop = 1;
                 t.Copies = cop;
                 t.QualityRequirement = GetNodeText(doc, "QualityRequirement");
                 t.PackageRequirement = GetNodeText(doc, "PackageRequirement");
@@ -163,7 +163,7 @@ namespace SmartLabelManager
                     }
                 }
             }
-            catch { }
+            catch { return null; }   // 文件损坏或不完整: 按加载失败处理
             return t;
         }
 

@@ -256,10 +256,11 @@ namespace SmartLabelManager
                 Text = "未选择元素",
                 Font = new Font("Microsoft YaHei", 8f),
                 ForeColor = Color.Gray,
-                Dock = DockStyle.Fill,
+                Dock = DockStyle.Bottom,
             };
 
             grpElemProps.Controls.Add(tpElem);
+            grpElemProps.Controls.Add(lblElemInfo);
             scrollLeft.Controls.Add(grpElemProps);
 
             // === 添加元素按钮 ===
@@ -431,6 +432,8 @@ namespace SmartLabelManager
                 _canvas.Template = _template;
                 LoadTemplateToUI();
             }
+            else
+                MessageBox.Show("模板文件无法读取: " + name, "加载失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         private void LoadTemplateToUI()
@@ -648,11 +651,13 @@ namespace SmartLabelManager
             string name = "";
             if (saveAs)
             {
-                var dlg = new SimpleInputForm("输入模板名称:", "另存为", _template.Name);
-                if (dlg.ShowDialog() == DialogResult.OK)
-                    name = dlg.InputText;
-                else
-                    return;
+                using (var dlg = new SimpleInputForm("输入模板名称:", "另存为", _template.Name))
+                {
+                    if (dlg.ShowDialog() == DialogResult.OK)
+                        name = dlg.InputText;
+                    else
+                        return;
+                }
             }
             else
             {

@@ -47,6 +47,7 @@ namespace SmartLabelManager.Tests
                 Assert.Equal(11, canvas.Template.Elements.Count);
                 Assert.Equal(Color.Black.ToArgb(), canvas.Template.Elements[6].ForeColor.ToArgb());
                 Assert.StartsWith("日期 |", Priv.Get<Label>(f, "lblElemInfo").Text);
+                Assert.Same(f, Priv.Get<Label>(f, "lblElemInfo").FindForm());   // 信息标签在窗体上
             }
         }
 
@@ -225,6 +226,8 @@ namespace SmartLabelManager.Tests
             var b = back.Elements.Single();
             foreach (var field in typeof(LabelElement).GetFields())
                 if (!field.IsStatic) Assert.Equal(field.GetValue(el), field.GetValue(b));
+            Assert.Null(LabelTemplate.Deserialize(t.Serialize().Substring(0, 300)));              // 截断的文件不当作加载成功
+            Assert.Equal(1, LabelTemplate.Deserialize("<LabelTemplate><Name>x</Name></LabelTemplate>").Copies);
 
             var clone = t.Clone();
             clone.Elements[0].X = 99;
