@@ -91,6 +91,9 @@ namespace SmartLabelManager
             {
                 if (ex.Status == WebExceptionStatus.Timeout)
                     return "fail|连接超时（15秒）";
+                var er = ex.Response as HttpWebResponse;   // 401 等错误状态由 GetResponse 抛出
+                if (er != null && er.StatusCode == HttpStatusCode.Unauthorized)
+                    return "fail|Token 无效或被拒绝 (401)";
                 return "fail|网络错误: " + ex.Message;
             }
             catch (Exception ex)
@@ -217,7 +220,7 @@ namespace SmartLabelManager
                                     totalPages = Convert.ToInt32(pagDict["totalPages"]);
                             }
                         }
-                        catch { }
+                        catch { result.Error = "拉取失败: 分页信息无法解析"; return result; }
 
                         // 解析当前页数据
                         List<CloudProduct> pageProducts = null;
@@ -242,6 +245,11 @@ namespace SmartLabelManager
                         {
                             foreach (var cp in pageProducts)
                                 allCloudProducts.Add(cp.ToProductInfo());
+                        }
+                        else
+                        {
+                            result.Error = "拉取失败: 第 " + currentPage + " 页数据无法解析";
+                            return result;
                         }
                     }
                     currentPage++;
@@ -382,7 +390,7 @@ namespace SmartLabelManager
                     if (!System.IO.Directory.Exists(imgDir))
                         System.IO.Directory.CreateDirectory(imgDir);
                 }
-                catch { }
+                catch (Exception ex) { result.Error = "无法创建图片目录: " + ex.Message; return result; }
 
                 // 获取图片列表
                 string listUrl = _apiBaseUrl + "/api/products/" + Uri.EscapeDataString(code) + "/" + Uri.EscapeDataString(customer) + "/images";

@@ -388,7 +388,11 @@ namespace SmartLabelManager
                 return;
             }
             _syncMgr.UpdateConfig(url, token);
-            SaveSyncConfig(url, token);
+            if (!SaveSyncConfig(url, token))
+            {
+                MessageBox.Show("配置保存失败，请检查配置文件是否可写", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             this.DialogResult = DialogResult.OK;
         }
 
@@ -420,7 +424,7 @@ namespace SmartLabelManager
         }
 
         // ===== 静态方法：保存/加载云同步配置 =====
-        public static void SaveSyncConfig(string apiUrl, string apiToken)
+        public static bool SaveSyncConfig(string apiUrl, string apiToken)
         {
             try
             {
@@ -460,8 +464,9 @@ namespace SmartLabelManager
                 if (!tokenFound) newLines.AppendLine("cloud_api_token=" + apiToken);
 
                 File.WriteAllText(configPath, newLines.ToString(), Encoding.UTF8);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         public static void LoadSyncConfig(out string apiUrl, out string apiToken)

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -101,6 +102,39 @@ namespace SmartLabelManager.Tests
                 Assert.Equal("DL1/B/b.jpg", File.ReadAllText(pm.GetProductImages("DL1", "B").Single()));
                 Assert.Single(pm.GetProductImages("DL2", "default"));
             }
+            using (new TempAppData())
+            {
+                File.WriteAllText(Path.Combine(LicenseHelper.AppDataDir, "images"), "");   // 图片目录建不起来
+                var p = P("DL2", "", "丙");
+                Assert.StartsWith("无法创建图片目录", Priv.Await(() => Mgr().DownloadProductImagesAsync(p, Local())).Error);
+                Assert.Null(p.ImagePath);
+            }
+        }
+
+        [Fact]
+        public void PullFailsOnAPageItCannotRead()
+        {
+            foreach (var body in new[] { "{\"message\":\"维护中\"}", "{\"data\":[],\"pagination\":{\"totalPages\":\"?\"}}" })
+            {
+                var tcp = new TcpListener(IPAddress.Loopback, 0);
+                tcp.Start();
+                string url = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port;
+                tcp.Stop();
+                var http = new HttpListener();
+                http.Prefixes.Add(url + "/");
+                http.Start();
+                http.BeginGetContext(ar =>
+                {
+                    var c = http.EndGetContext(ar);
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                    c.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    c.Response.Close();
+                }, null);
+                var r = Priv.Await(() => new CloudSyncManager(url, "demo").PullProductsAsync());
+                http.Close();
+                Assert.False(r.Success);
+                Assert.StartsWith("拉取失败", r.Error);
+            }
         }
 
         [Fact]
@@ -138,6 +172,14 @@ namespace SmartLabelManager.Tests
                 SyncSetupForm.LoadSyncConfig(out url, out token);
                 Assert.Equal(S.Url + " demo", url + " " + token);
                 Assert.Contains("cloud_api_token=demo", File.ReadAllText(Path.Combine(LicenseHelper.AppDataDir, "config.ini")));
+            }
+            using (new TempAppData())
+            using (var f = Form(new CloudSyncManager(), S.Url, "demo"))
+            {
+                Directory.CreateDirectory(Path.Combine(LicenseHelper.AppDataDir, "config.ini"));   // 配置文件写不进去
+                var texts = Priv.AnswerMessageBoxes(DialogResult.OK, () => Priv.Call(f, "BtnSave_Click", null, EventArgs.Empty));
+                Assert.StartsWith("配置保存失败", texts.Single());
+                Assert.Equal(DialogResult.None, f.DialogResult);
             }
         }
 
@@ -193,7 +235,7 @@ namespace SmartLabelManager.Tests
             Assert.Equal("未配置 API 地址或 Token", Priv.Await(() => new CloudSyncManager().PushProductAsync(P("U", "", "u"))).Error);
             Assert.False(Priv.Await(() => new CloudSyncManager().PullProductsAsync()).Success);
             var bad = Mgr("wrong");
-            Assert.StartsWith("fail|", Priv.Await(() => bad.TestConnectionAsync()));
+            Assert.Equal("fail|Token 无效或被拒绝 (401)", Priv.Await(() => bad.TestConnectionAsync()));
             Assert.Contains("401", Priv.Await(() => bad.PushProductAsync(P("BAD1", "", "x"))).Error);
             Assert.Empty(Cloud("BAD1"));
             var e = Assert.Throws<WebException>(() => WebRequest.Create(S.Url + "/api/history").GetResponse());
