@@ -76,7 +76,7 @@ namespace SmartLabelManager
             Controls.Add(_panel);
             _panel.BringToFront();
 
-            var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 50 };
+            var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 50, Width = ClientSize.Width };
             var btnClose = new Button
             {
                 Text = "关闭",

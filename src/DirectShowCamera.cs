@@ -193,7 +193,7 @@ namespace SmartLabelManager
                     if (vt == 8) // VT_BSTR
                     {
                         IntPtr bstr = Marshal.ReadIntPtr(pVar + 8);
-                        if (bstr != IntPtr.Zero) name = Marshal.PtrToStringBSTR(bstr);
+                        if (bstr != IntPtr.Zero) { name = Marshal.PtrToStringBSTR(bstr); Marshal.FreeBSTR(bstr); }
                     }
                     Marshal.FreeCoTaskMem(pVar);
                     Marshal.FreeCoTaskMem(propName);
@@ -249,6 +249,7 @@ namespace SmartLabelManager
                 IntPtr pConnMt = fullMt ? GetCurrentFormatMT(_pCapOut) : IntPtr.Zero;
                 var connect = (D_Connect)Marshal.GetDelegateForFunctionPointer(GetM(_pCapOut, 3), typeof(D_Connect));
                 hr = connect(_pCapOut, _pGrabPin, pConnMt);
+                if (pConnMt != IntPtr.Zero) { Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(pConnMt, (int)Marshal.OffsetOf(typeof(AMT), "pbFormat"))); Marshal.FreeCoTaskMem(pConnMt); }
                 ConnectDetail = "pinConnect:0x" + hr.ToString("X8") + " pmt=" +  (pConnMt != IntPtr.Zero ? "full" : "null");
                 if (hr < 0) { LastError = "连接失败 " + ConnectDetail + " (摄像头可能被占用或USB异常, 请重新插拔USB摄像头后重试)"; return false; }
 
@@ -339,6 +340,7 @@ namespace SmartLabelManager
                 var setFmt = (D_SetFormat)Marshal.GetDelegateForFunctionPointer(GetM(ppSc, 3), typeof(D_SetFormat));
                 hr = setFmt(ppSc, mt);
                 Marshal.Release(ppSc);
+                Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(mt, (int)Marshal.OffsetOf(typeof(AMT), "pbFormat")));
                 Marshal.FreeCoTaskMem(mt);
                 return hr == 0;
             }

@@ -19,6 +19,7 @@ namespace SmartLabelManager
         private long _frameCount = 0, _recvLogCount = 0;
         private bool _connected = false;
         private AMMediaTypeNative _connectedType;
+        private IPinNative _connectedPin;
         private bool _flushing = false;
         private IntPtr _selfPtr;
         private MediaTypeEnumerator _mtEnum;
@@ -85,7 +86,7 @@ namespace SmartLabelManager
         public int ReceiveConnection(IPinNative pConnector, [In] ref AMMediaTypeNative pmt)
         {
             try { Console.WriteLine($"[GF] ReceiveConnection cbFmt={pmt.cbFormat} ls={pmt.lSampleSize}"); } catch { }
-            _connected = true; _connectedType = pmt; _connectedType.pbFormat = CopyFormat(pmt);
+            _connected = true; _connectedPin = pConnector; _connectedType = pmt; _connectedType.pbFormat = CopyFormat(pmt);
             // 帧尺寸取自连接格式 (VIDEOINFOHEADER.bmiHeader 的 biWidth / biHeight)
             if (pmt.formattype == FORMAT_VideoInfo && pmt.cbFormat >= 88) { _frameWidth = Marshal.ReadInt32(pmt.pbFormat, 52); _frameHeight = Math.Abs(Marshal.ReadInt32(pmt.pbFormat, 56)); }
             return 0;
@@ -101,9 +102,9 @@ namespace SmartLabelManager
             Marshal.Copy(block, 0, copy, block.Length);
             return copy;
         }
-        public int Disconnect() { GfLog.W("[GF] Disconnect"); _connected = false; return 0; }
+        public int Disconnect() { GfLog.W("[GF] Disconnect"); _connected = false; _connectedPin = null; return 0; }
 
-        public int ConnectedTo(out IPinNative ppPin) { GfLog.W("[GF] ConnectedTo"); ppPin = null; return _connected ? 0 : unchecked((int)0x80040209); }
+        public int ConnectedTo(out IPinNative ppPin) { GfLog.W("[GF] ConnectedTo"); ppPin = _connectedPin; return _connected ? 0 : unchecked((int)0x80040209); }
         public int ConnectionMediaType(out AMMediaTypeNative pmt) { GfLog.W("[GF] ConnectionMediaType"); pmt = _connectedType; pmt.pbFormat = CopyFormat(_connectedType); return 0; }
 
         public int QueryPinInfo(out PinInfoNative pInfo)
@@ -111,13 +112,14 @@ namespace SmartLabelManager
             GfLog.W("[GF] QueryPinInfo");
             pInfo = new PinInfoNative();
             GfLog.W("QueryPinInfo");
-            IntPtr fPtr = Marshal.GetComInterfaceForObject(this, typeof(IBaseFilterNative));
+            IntPtr fPtr = _selfPtr;
             try
             {
                 Guid mfIid = new Guid("56A86899-0Ad4-11CE-B03A-0020AF0BA770");
                 IntPtr mfPtr;
                 int hr = Marshal.QueryInterface(fPtr, ref mfIid, out mfPtr);
                 GfLog.W("QueryPinInfo QI(IMF)=" + hr.ToString("X8"));
+                if (hr == 0) Marshal.Release(mfPtr);
             }
             catch { }
             pInfo.pFilter = fPtr;

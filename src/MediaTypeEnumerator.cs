@@ -42,7 +42,7 @@ namespace SmartLabelManager
 
                     _pos++;
                     if (pcFetched != IntPtr.Zero) Marshal.WriteInt32(pcFetched, 1);
-                    return 0;
+                    return cMediaTypes == 1 ? 0 : 1;
                 }
                 if (pcFetched != IntPtr.Zero) Marshal.WriteInt32(pcFetched, 0);
                 return 1;
@@ -50,7 +50,7 @@ namespace SmartLabelManager
             catch { if (pcFetched != IntPtr.Zero) Marshal.WriteInt32(pcFetched, 0); return 1; }
         }
 
-        public int Skip(int cMediaTypes) { _pos += cMediaTypes; return _pos < _count ? 0 : 1; }
+        public int Skip(int cMediaTypes) { _pos += cMediaTypes; return _pos <= _count ? 0 : 1; }
         public int Reset() { _pos = 0; return 0; }
         public int Clone(out IntPtr ppEnum)
         {

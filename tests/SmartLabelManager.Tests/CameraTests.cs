@@ -94,6 +94,31 @@ namespace SmartLabelManager.Tests
                 Marshal.FreeCoTaskMem(slot);
                 Marshal.Release(types);
                 Marshal.Release(e);
+
+                // 要两个, 只有一个: 取到 1 个并答 S_FALSE; 跳过恰好一个是 S_OK
+                IntPtr two = Marshal.AllocCoTaskMem(2 * IntPtr.Size), got = Marshal.AllocCoTaskMem(4);
+                Assert.Equal(1, new MediaTypeEnumerator().Next(2, two, got));
+                Assert.Equal(1, Marshal.ReadInt32(got));
+                Assert.Equal(0, new MediaTypeEnumerator().Skip(1));
+                Marshal.FreeCoTaskMem(two);
+                Marshal.FreeCoTaskMem(got);
+            });
+        }
+
+        [Fact]
+        public void GrabberConnectedToGivesTheUpstreamPin()
+        {
+            OnOwnThread(() =>
+            {
+                var grabber = new GrabberFilter();
+                var upstream = new GrabberFilter();
+                var mt = new AMMediaTypeNative();
+                IPinNative peer;
+                grabber.ReceiveConnection(upstream, ref mt);
+                Assert.Equal(0, grabber.ConnectedTo(out peer));
+                Assert.Same(upstream, peer);
+                grabber.Disconnect();
+                Assert.NotEqual(0, grabber.ConnectedTo(out peer));
             });
         }
 
@@ -107,6 +132,9 @@ namespace SmartLabelManager.Tests
                     Assert.True(cam.Open(1, 640, 480), DirectShowCamera.LastError);
                     using (var dlg = new CameraParamsForm(cam))
                     {
+                        dlg.Show();
+                        var btnPanel = dlg.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Bottom);
+                        Assert.True(btnPanel.ClientRectangle.Contains(btnPanel.Controls[0].Bounds), "关闭 at " + btnPanel.Controls[0].Bounds);
                         var infos = Priv.Get<List<DirectShowCamera.CamParamInfo>>(dlg, "_infos");
                         var bars = Priv.Get<List<TrackBar>>(dlg, "_bars");
                         var autos = Priv.Get<List<CheckBox>>(dlg, "_autos");
