@@ -454,6 +454,7 @@ namespace SmartLabelManager
                         this.BeginInvoke((Action)(() =>
                         {
                             _previewStarting = false;
+                            if (IsDisposed) { tempCam.Dispose(); return; }   // 窗口已关闭: 没有人再接手这个摄像头
                             try
                             {
                                 if (openOk && startOk)
@@ -472,6 +473,7 @@ namespace SmartLabelManager
                                     btnCamAction.Click += BtnCamAction_Close;
                                     btnCamAction.Text = "关闭";
                                     btnCamAction.BackColor = CLR_DANGER;
+                                    if (cmbCameraIndex.SelectedIndex != camIdx) CmbCameraIndex_Changed(cmbCameraIndex, EventArgs.Empty);   // 打开期间改选了摄像头: 按新的选择重开
                                 }
                                 else
                                 {
@@ -494,7 +496,7 @@ namespace SmartLabelManager
                             }
                         }));
                     }
-                    catch { }
+                    catch { tempCam.Dispose(); }   // 窗口已关闭
                 });
                 opening = true;
             } catch (Exception ex) {
@@ -644,6 +646,7 @@ namespace SmartLabelManager
         public static string CapturePhoto(string saveDir, string sku, string batch, string serial)
         {
             LastCaptureError = "";
+            DirectShowCamera cam = null;
             try
             {
                 if (string.IsNullOrEmpty(saveDir)) return null;
@@ -692,7 +695,7 @@ namespace SmartLabelManager
                 // 重试: 摄像头刚被占用释放时短暂打开会失败, 等待后重试
                 for (int retry = 0; retry < 2; retry++)
                 {
-                    var cam = new DirectShowCamera();
+                    cam = new DirectShowCamera();
                     if (!cam.Open(camIndex, 640, 480))
                     {
                         cam.Close();
@@ -731,6 +734,7 @@ namespace SmartLabelManager
             catch (Exception ex)
             {
                 LastCaptureError = ex.Message;
+                if (cam != null) cam.Dispose();   // 取帧或保存出错时也要关闭摄像头, 不能一直占用
                 return null;
             }
         }
@@ -771,15 +775,19 @@ namespace SmartLabelManager
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
                 KillCameraApps();
-                this.Invoke((MethodInvoker)delegate
+                Log("✅ 占用进程已清理");
+                Log("    重新扫描摄像头...");
+                RefreshCameraList();   // 在后台扫描: 它投递的列表更新先于下面的自动打开执行
+                try
                 {
-                    Log("✅ 占用进程已清理");
-                    Log("    重新扫描摄像头...");
-                    RefreshCameraList();
-                    Log("    尝试自动打开...");
-            if (_cameraList.Count > 0) { _chkChanging = true; chkEnable.Checked = true; _chkChanging = false; StartPreview(); }
-                    else { Log("❌ 摄像头仍未检测到，请检查 USB 连接"); }
-                });
+                    this.Invoke((MethodInvoker)delegate
+                    {
+                        Log("    尝试自动打开...");
+                        if (_cameraList.Count > 0) { _chkChanging = true; chkEnable.Checked = true; _chkChanging = false; StartPreview(); }
+                        else { Log("❌ 摄像头仍未检测到，请检查 USB 连接"); }
+                    });
+                }
+                catch { }   // 窗口已关闭
             });
         }
 
@@ -835,7 +843,7 @@ namespace SmartLabelManager
                 "WeChat", "Weixin", "QQ", "DingTalk", "wemeetapp", "wemeet",
                 "Zoom", "Teams", "ms-teams", "obs64", "obs32", "OBS",
                 "python", "pythonw", "python3", "ffmpeg", "vmware", "sunloginclient",
-                "YY", "HuyaClient", "CameraService"
+                "YY", "HuyaClient", "douyin", "CameraService"
             };
             int killed = 0;
             var procs = System.Diagnostics.Process.GetProcesses();
@@ -895,6 +903,7 @@ namespace SmartLabelManager
                     else
                     {
                         Log("  ❌ [" + cam.Index + "] " + cam.Name + " 打开失败: " + DirectShowCamera.LastError);
+                        testCam.Dispose();
                     }
                 }
 

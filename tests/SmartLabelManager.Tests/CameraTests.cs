@@ -190,12 +190,37 @@ namespace SmartLabelManager.Tests
                         Assert.Equal(2, cmb.Items.Count);
                         Assert.Equal(1, cmb.SelectedIndex);
                         Assert.Equal("关闭", btn.Text);
+                        cmb.SelectedIndex = 0; cmb.SelectedIndex = 1;   // 打开 A 期间又选回 B: 打开的是最后选的 B
+                        Bitmap frame = null;
+                        PumpUntil(() => btn.Text == "关闭" && (frame = Priv.Get<DirectShowCamera>(f, "_camera").CaptureFrame()) != null, 5000);
+                        Assert.True(frame.GetPixel(40, 100).G < 128, "B 的棋盘格, 不是 A 的白色彩条: " + frame.GetPixel(40, 100));
                         btn.PerformClick();
                         PumpUntil(() => false, 1500);                 // 不重扫, 也不重开
                         Assert.Equal("刷新", btn.Text);
                         Assert.Null(Priv.Get<DirectShowCamera>(f, "_camera"));
                     }
                     finally { f.Close(); }
+                });
+            }
+        }
+
+        [Fact]
+        public void SettingsWindowClosedWhileTheCameraOpensLeavesItClosed()
+        {
+            using (new TempAppData())
+            {
+                OnOwnThread(() =>
+                {
+                    var f = new AiTestForm();
+                    f.Show();
+                    PumpUntil(() => Priv.Get<ComboBox>(f, "cmbCameraIndex").Items.Count == 2, 5000);
+                    Priv.Get<CheckBox>(f, "chkEnable").Checked = true;   // 后台打开摄像头
+                    Thread.Sleep(500);                                   // 已打开, 交给窗口的回调还在排队
+                    f.Close();
+                    PumpUntil(() => false, 500);
+                    var cam = Priv.Get<DirectShowCamera>(f, "_camera");
+                    if (cam != null) cam.Dispose();
+                    Assert.Null(cam);
                 });
             }
         }
