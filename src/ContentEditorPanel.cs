@@ -97,7 +97,6 @@ namespace SmartLabelManager
                                 ci.ImageBase64 = r3.Substring(pipe3 + 1);
                             }
                             else { ci.ImageBase64 = r3; }
-                            ci.ImageName = "";
                         }
                     }
                 }
@@ -224,8 +223,6 @@ namespace SmartLabelManager
             {
                 try
                 {
-                    // 从Base64恢复图片
-                    var bytes = System.Convert.FromBase64String(ci.ImageBase64);
                     var pnl = new Panel();
                     pnl.Height = 48; pnl.Width = this.Width - 10;
                     pnl.Margin = new Padding(0);
@@ -234,7 +231,11 @@ namespace SmartLabelManager
                     pb.Left = 2; pb.Top = 4; pb.Width = 60; pb.Height = 40;
                     pb.SizeMode = PictureBoxSizeMode.Zoom;
                     pb.Cursor = Cursors.Hand;
-                    pb.Image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(bytes));
+                    // 从Base64恢复图片; 数据缺失或无效时图片留空, 名称和删除按钮照常显示
+                    try { pb.Image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(System.Convert.FromBase64String(ci.ImageBase64))); }
+                    catch { }
+                    var img = pb.Image;
+                    pb.Disposed += (s, e) => { if (img != null) img.Dispose(); }; // 行被重建时释放图片
                     var txtName = new TextBox();
                     txtName.Left = 68; txtName.Top = 8; txtName.Width = pnl.Width - 100; txtName.Height = 24;
                     txtName.BorderStyle = BorderStyle.FixedSingle;

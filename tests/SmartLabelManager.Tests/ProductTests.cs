@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -97,6 +98,27 @@ namespace SmartLabelManager.Tests
                     Priv.Call(f, "ShowSlide", 2);
                     Assert.Equal("1/2", Priv.Get<Label>(f, "lblSlideCounter").Text);
                 }
+            }
+        }
+
+        [Fact]
+        public void ContentEditorKeepsImageNamesShowsEveryImageRowAndFreesOldImages()
+        {
+            string png;
+            using (var bmp = new Bitmap(4, 3)) using (var ms = new MemoryStream()) { bmp.Save(ms, ImageFormat.Png); png = Convert.ToBase64String(ms.ToArray()); }
+            var mid = ContentItem.Deserialize("I:标识|4|3|" + png);   // 中间格式 name|width|height|data
+            Assert.Equal(new object[] { "标识", 4, 3, png }, new object[] { mid.ImageName, mid.ImageWidth, mid.ImageHeight, mid.ImageBase64 });
+            using (var f = new Form())
+            {
+                var panel = new ContentEditorPanel();
+                f.Controls.Add(panel);
+                f.Show();
+                panel.DeserializeItems("I:标识|4|3~" + png + "\nI:旧图片");   // 第二项只有名称, 没有图片数据
+                Assert.Equal(3, panel.Controls.Count);   // 工具栏 + 两行
+                var shown = panel.Controls[1].Controls.OfType<PictureBox>().Single().Image;
+                panel.Controls[2].Controls.OfType<Button>().Single().PerformClick();
+                Assert.Equal("I:标识|4|3~" + png, panel.SerializeItems());
+                Assert.Throws<ArgumentException>(() => shown.Width);   // 行重建后旧图片已释放
             }
         }
 
