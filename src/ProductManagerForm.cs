@@ -287,6 +287,7 @@ namespace SmartLabelManager
                 }
             }
             catch { }
+            int saved = 0;
             for (int i = 0; i < ofd.FileNames.Length; i++)
             {
                 try
@@ -297,6 +298,7 @@ namespace SmartLabelManager
                         string destName = (maxIdx + i).ToString("D2") + ".jpg";
                         string destPath = Path.Combine(dstDir, destName);
                         img.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        saved++;
                     }
                     finally { img.Dispose(); }
                 }
@@ -306,7 +308,7 @@ namespace SmartLabelManager
             string dirRel = _mgr.GetProductImageDirName(code, string.IsNullOrEmpty(pkg) ? "default" : pkg);
             foreach (ProductInfo pi in _mgr.Products)
             {
-                if (pi.Code == code && (pi.Customer == pkg || string.IsNullOrEmpty(pi.Customer)))
+                if (pi.Code == code && (pi.Customer ?? "") == pkg)
                 {
                     pi.ImagePath = dirRel;
                     break;
@@ -324,7 +326,10 @@ namespace SmartLabelManager
                 _slideIndex = 0;
                 ShowSlide(0);
             }
-            MessageBox.Show("已上传 " + ofd.FileNames.Length + " 张图片", "上传成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            if (saved < ofd.FileNames.Length)
+                MessageBox.Show("已上传 " + saved + " 张图片\n" + (ofd.FileNames.Length - saved) + " 张无法读取或保存", "上传失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            else
+                MessageBox.Show("已上传 " + ofd.FileNames.Length + " 张图片", "上传成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private void DeleteCurrentPhoto()
@@ -385,6 +390,7 @@ namespace SmartLabelManager
         private void LoadSlideImages(ProductInfo pi)
         {
             _slideFiles = new string[0];
+            foreach (Image old in _cachedSlideImages) if (old != null) old.Dispose(); // 调用方随后 ShowSlide 换掉 pbProduct 上的旧图
             _cachedSlideImages = new Image[0];
             lstSlideList.Items.Clear();
             if (pi == null || _mgr == null) return;

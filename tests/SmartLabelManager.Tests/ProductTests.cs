@@ -97,7 +97,52 @@ namespace SmartLabelManager.Tests
                     Assert.Equal("2/2", Priv.Get<Label>(f, "lblSlideCounter").Text);
                     Priv.Call(f, "ShowSlide", 2);
                     Assert.Equal("1/2", Priv.Get<Label>(f, "lblSlideCounter").Text);
+                    var cached = Priv.Get<Image[]>(f, "_cachedSlideImages");
+                    List(f).Items[0].Selected = true;
+                    Assert.All(cached, img => Assert.Throws<ArgumentException>(() => img.Width));   // 换产品后旧照片已释放
                 }
+            }
+        }
+
+        /// <summary>运行 body，其间打开的文件对话框里填上 files 并按“打开”（等半秒，Mono 的对话框在生成缩略图时按“打开”会卡死）</summary>
+        static void PickFiles(Action body, params string[] files)
+        {
+            int ticks = 0;
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm" && f.Visible);
+                    if (dlg == null || ++ticks < 10) return;
+                    dlg.ActiveControl.Text = string.Join(" ", files.Select(p => "\"" + p + "\""));
+                    ((Button)dlg.AcceptButton).PerformClick();
+                };
+                timer.Start();
+                body();
+            }
+        }
+
+        [Fact]
+        public void UploadGoesToTheSelectedProductAndCountsTheFilesThatFailed()
+        {
+            using (var tmp = new TempAppData())
+            {
+                var mgr = ThreeProducts();
+                mgr.Products.Insert(0, new ProductInfo { Code = "A001", Name = "旧轴承", Customer = "" });
+                mgr.Save();
+                string good = Path.Combine(tmp.Root, "good.png"), bad = Path.Combine(tmp.Root, "bad.jpg");
+                using (var bmp = new Bitmap(8, 8)) bmp.Save(good, ImageFormat.Png);
+                File.WriteAllText(bad, "不是图片");
+                using (var f = new ProductManagerForm(mgr, null))
+                {
+                    f.Show();
+                    List(f).Items[2].Selected = true;   // A001 客户乙
+                    var texts = Priv.AnswerMessageBoxes(DialogResult.OK, () => PickFiles(() => Priv.Call(f, "UploadPhotos"), good, bad));
+                    Assert.Equal(new[] { "已上传 1 张图片\n1 张无法读取或保存" }, texts);
+                }
+                mgr.Load();
+                Assert.Equal(new[] { null, "A001_客户甲", "A001_客户乙", null }, mgr.Products.Select(p => p.ImagePath));
+                Assert.Equal(new[] { "00.jpg" }, mgr.GetProductImages("A001", "客户乙").Select(Path.GetFileName));
             }
         }
 
